@@ -120,7 +120,7 @@ public static class Sql
     public static string Literal(object? v, string type) => v is null ? "NULL" : (type = type.ToLowerInvariant()) switch
     {
         _ when v is System.Data.SqlTypes.SqlBoolean b => b.Value ? "CAST(1 AS bit)" : "CAST(0 AS bit)",
-        _ when v is System.Data.SqlTypes.SqlByte or System.Data.SqlTypes.SqlInt16 or System.Data.SqlTypes.SqlInt32 => v.ToString()!,
+        _ when v is System.Data.SqlTypes.SqlByte or System.Data.SqlTypes.SqlInt16 or System.Data.SqlTypes.SqlInt32 => Format(v),
         _ when v is System.Data.SqlTypes.SqlInt64 i => "CAST(" + i.Value.ToString(Inv) + " AS bigint)",
         _ when v is System.Data.SqlTypes.SqlDecimal d => d.ToString()!,
         _ when v is System.Data.SqlTypes.SqlMoney m => $"CAST({m.Value.ToString(Inv)} AS {(type == "smallmoney" ? "smallmoney" : "money")})",
@@ -141,6 +141,11 @@ public static class Sql
     public static string Format(object? v) => v switch
     {
         null => "NULL",
+        System.Data.SqlTypes.SqlByte i => i.Value.ToString(Inv),
+        System.Data.SqlTypes.SqlInt16 i => i.Value.ToString(Inv),
+        System.Data.SqlTypes.SqlInt32 i => i.Value.ToString(Inv),
+        System.Data.SqlTypes.SqlInt64 i => i.Value.ToString(Inv),
+        System.Data.SqlTypes.SqlMoney m => m.Value.ToString(Inv),
         System.Data.SqlTypes.SqlDouble d => d.Value.ToString("R", Inv),
         System.Data.SqlTypes.SqlSingle f => f.Value.ToString("R", Inv),
         System.Data.SqlTypes.SqlBinary b => "0x" + Convert.ToHexString(b.Value),

@@ -54,13 +54,13 @@ public sealed class Module
     public required bool CursorDefaultLocal { get; init; }
     public required int ObjectId { get; init; }
     public required string Source { get; init; }
-    public required ProcedureStatementBodyBase Body { get; init; }
-    public required Code Code { get; init; }
-    public required bool IsFunction { get; init; }
-    public string ReturnType { get; init; }
-    public required List<Param> Params { get; init; }
-    public bool QuotedIdentifier { get; init; }
-    public bool AnsiNulls { get; init; }
+    public ProcedureStatementBodyBase Body { get; set; }
+    public Code Code { get; set; }
+    public bool IsFunction { get; set; }
+    public string ReturnType { get; set; }
+    public List<Param> Params { get; set; }
+    public bool QuotedIdentifier { get; set; }
+    public bool AnsiNulls { get; set; }
 }
 
 public sealed record CallSite(ExecuteStatement Statement, ExecuteParameter[] Map);

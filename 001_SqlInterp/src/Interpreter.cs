@@ -177,7 +177,7 @@ public sealed class Interpreter
         // A select without FROM has an empty tail.
         int from = spec.FromClause?.StartOffset ?? select.StartOffset + select.FragmentLength;
         var tail = query.Substring(from, select.StartOffset + select.FragmentLength - from);
-        var rows = (await _c.RunAsync($"SELECT {args}, {Text(query, call)} AS [__r] {tail}")).UserResults[0];
+        var rows = (await _c.RunAsync($"SELECT {(args == "" ? "" : args + ", ")}{Text(query, call)} AS [__r] {tail}")).UserResults[0];
 
         var result = new List<FunctionRow>();
         var root = NewFrame(null, null, query, 0);
@@ -803,7 +803,7 @@ public sealed class Interpreter
             if (m is null || !m.IsFunction) continue;
             // A function is interpreted only if a step could stop in it: stepping into, or a
             // breakpoint or watch naming it.
-            if (Mode != StepMode.Into && !Breakpoints.Any(b => b.Object == m.Name) && !Watches.Any(w => w.Object == m.Name)) continue;
+            if (Mode != StepMode.Into && !Breakpoints.Any(b => string.Equals(b.Object, m.Name, StringComparison.OrdinalIgnoreCase)) && !Watches.Any(w => string.Equals(w.Object, m.Name, StringComparison.OrdinalIgnoreCase))) continue;
             var argRefs = new RefVisitor();
             foreach (var p in call.Parameters) p.Accept(argRefs);
             // Arguments that read columns have no single value, so the function is left to the
