@@ -47,6 +47,12 @@ public sealed partial class SqlEngine
 
     /// <summary>Sets up master, tempdb and the default user database (Engine/ fills it).</summary>
     partial void Initialize();
+
+    /// <summary>Adds an empty user database unless one has that name (the tests take a fresh one each).</summary>
+    public void AddDatabase(string name) { lock (Lock) CreateDatabase(name); }
+
+    /// <summary>Engine/ fills it (also for CREATE DATABASE if it has one).</summary>
+    partial void CreateDatabase(string name);
 }
 
 /// <summary>One connection's state: current database, SET options, @@TRANCOUNT, #temp tables, cursors, …</summary>
