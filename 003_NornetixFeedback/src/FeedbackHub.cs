@@ -244,8 +244,8 @@ public sealed class FeedbackState
 /// <summary>The last rating, stored so the prompt can stop repeating itself.</summary>
 public sealed record SavedRating(
     int Stars,
-    string Text,
+    string? Text,
     bool Publish,
-    string DisplayName,
+    string? DisplayName,
     DateTime RatedUtc,
     string Version);

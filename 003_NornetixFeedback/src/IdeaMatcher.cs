@@ -33,7 +33,7 @@ public static class IdeaMatcher
         if (words.Count == 0) return [];
         return ideas.Where(i => i.Status != IdeaStatus.Declined)
             .Select(i => (idea: i, score: Score(words, Words(i.Title + " " + i.Description))))
-            .Where(x => x.score >= 0.5 || (words.Count >= 3 && x.score >= 0.34))
+            .Where(x => x.score >= 0.5 || (words.Count >= 3 && x.score >= 1.0 / 3))
             .OrderByDescending(x => x.score).ThenByDescending(x => x.idea.Votes)
             .Take(max).Select(x => x.idea).ToList();
     }

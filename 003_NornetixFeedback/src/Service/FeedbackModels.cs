@@ -42,7 +42,7 @@ public sealed record VoteResult(string IdeaId, int Votes, bool VotedByMe);
 public sealed record FeedbackMessage(FeedbackKind Kind, string Text, string? Email);
 
 /// <summary>Stjerne-bedømmelse af programmet.</summary>
-public sealed record Rating(int Stars, string Text, bool Publish, string DisplayName);
+public sealed record Rating(int Stars, string? Text, bool Publish, string? DisplayName);
 
 /// <summary>Et anerkendelses-ord med stjerner.</summary>
 public sealed record Review(int Stars, string Text, string DisplayName, string Version, DateTime CreatedUtc);

@@ -152,7 +152,7 @@ public sealed partial class FeedbackPageViewModel : ObservableObject
     /// Ideas still in Submitted are left out of the count, so the count stays at 9 when the board
     /// shows 10 ideas and one of them is still being reviewed.
     /// </summary>
-    public int IdeaCount => _all.Count(i => i.Status != IdeaStatus.Submitted);
+    public int IdeaCount => _all.Count(i => i.Status != IdeaStatus.Review);
 
     public bool ShowEmpty => !IsLoading && IdeasError is null && Ideas.Count == 0;
 
@@ -202,7 +202,7 @@ public sealed partial class FeedbackPageViewModel : ObservableObject
             || i.Description.Contains(w, StringComparison.CurrentCultureIgnoreCase)));
         shown = Filter.Value switch
         {
-            IdeaFilter.Open => shown.Where(i => i.Status is IdeaStatus.Submitted or IdeaStatus.Reviewed),
+            IdeaFilter.Open => shown.Where(i => i.Status is IdeaStatus.Review or IdeaStatus.Open),
             IdeaFilter.Planned => shown.Where(i => i.Status is IdeaStatus.Planned or IdeaStatus.InProgress),
             IdeaFilter.Done => shown.Where(i => i.Status == IdeaStatus.Done),
             IdeaFilter.Mine => shown.Where(i => i.Idea.Mine || i.VotedByMe),
@@ -211,7 +211,7 @@ public sealed partial class FeedbackPageViewModel : ObservableObject
         // Submitted ideas always come first, then the ones that can still take a vote, then the
         // rest; the chosen sort only orders within each of these groups. Most votes breaks ties by
         // newest, so two ideas with 12 votes show the later one first.
-        IOrderedEnumerable<IdeaViewModel> ordered = shown.OrderBy(i => i.Status == IdeaStatus.Submitted ? 0 : i.CanVote ? 1 : 2);
+        IOrderedEnumerable<IdeaViewModel> ordered = shown.OrderBy(i => i.Status == IdeaStatus.Review ? 0 : i.CanVote ? 1 : 2);
         ordered = Sort.Value == IdeaSort.Newest
             ? ordered.ThenByDescending(i => i.Idea.CreatedUtc)
             : ordered.ThenByDescending(i => i.Votes).ThenByDescending(i => i.Idea.CreatedUtc);

@@ -1,7 +1,6 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Nornetix.Feedback.Models;
 using Nornetix.Feedback.Service;
 
 namespace Nornetix.Feedback.ViewModels;

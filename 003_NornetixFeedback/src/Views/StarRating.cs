@@ -143,6 +143,27 @@ public sealed partial class StarRating : StackPanel
     }
 
     /// <summary>
+    /// Editable: stars 1 to the hovered one (or Value) are filled gold, the rest outline. Read-only:
+    /// each gold fill covers clamp(Average - i, 0, 1) of its star, from the left.
+    /// </summary>
+    private void Paint()
+    {
+        var shown = _hover > 0 ? _hover : Value;
+        for (var i = 0; i < _stars.Count; i++)
+        {
+            if (IsReadOnly)
+            {
+                var part = Math.Clamp(Average - i, 0, 1);
+                _fills[i].OpacityMask = new LinearGradientBrush(
+                    new GradientStopCollection { new(Colors.Black, part), new(Colors.Transparent, part) }, new Point(0, 0), new Point(1, 0));
+                continue;
+            }
+            _stars[i].Filled = i < shown;
+            if (i < shown) _stars[i].Foreground = Gold; else _stars[i].ClearValue(SymbolIcon.ForegroundProperty);
+        }
+    }
+
+    /// <summary>
     /// Value is set before the command runs, so a handler reading the bound rating sees the new
     /// one.
     /// </summary>
