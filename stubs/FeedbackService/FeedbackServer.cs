@@ -8,6 +8,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace FeedbackServiceStandIn;
@@ -228,6 +229,9 @@ public sealed class FeedbackServer : IAsyncDisposable
         obj.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     private static IResult Refuse(string message, int status = 400) => Results.Json(new { message }, statusCode: status);
+
+    /// <summary>Completes when Ctrl+C or SIGTERM stops the server.</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
 
     public async ValueTask DisposeAsync()
     {

@@ -7,10 +7,4 @@ await using var server = await FeedbackServer.StartAsync(port, Console.WriteLine
 if (args.Length > 1)
     Console.WriteLine($"Seeded {server.Seed(File.ReadAllText(args[1]))} ideas from {args[1]}.");
 Console.WriteLine($"Feedback service replacement on {server.Url}; Ctrl+C stops it.");
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) =>
-{
-    e.Cancel = true;
-    stop.TrySetResult();
-};
-await stop.Task;
+await server.WaitForShutdownAsync();
