@@ -105,9 +105,9 @@ public class ImageIcon : FrameworkElement
     /// <summary>Without a set size the image's own size is asked for, fitted into what is offered.</summary>
     protected override Size MeasureOverride(Size available)
     {
-        if (Source is null) return default;
-        var scale = Math.Min(1, Math.Min(available.Width / Source.Width, available.Height / Source.Height));
-        return new Size(Source.Width * scale, Source.Height * scale);
+        if (Source is not { Width: > 0, Height: > 0 } image) return default;
+        var scale = Math.Min(1, Math.Min(available.Width / image.Width, available.Height / image.Height));
+        return new Size(image.Width * scale, image.Height * scale);
     }
 
     protected override void OnRender(DrawingContext dc)
