@@ -93,6 +93,26 @@ public class TextBox : System.Windows.Controls.TextBox
 {
 }
 
+/// <summary>A masked password entry whose <see cref="Password"/> can be bound (two-way by default),
+/// wrapping the WPF PasswordBox, whose own Password is not a dependency property.</summary>
+public class PasswordBox : ContentControl
+{
+    public static readonly DependencyProperty PasswordProperty =
+        DependencyProperty.Register(nameof(Password), typeof(string), typeof(PasswordBox),
+            new FrameworkPropertyMetadata("", FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
+                (d, e) => { var box = ((PasswordBox)d)._box; if (box.Password != (string?)e.NewValue) box.Password = (string?)e.NewValue ?? ""; }));
+
+    private readonly System.Windows.Controls.PasswordBox _box = new();
+
+    public PasswordBox()
+    {
+        Content = _box;
+        _box.PasswordChanged += (_, _) => Password = _box.Password;
+    }
+
+    public string Password { get => (string)GetValue(PasswordProperty); set => SetValue(PasswordProperty, value); }
+}
+
 /// <summary>An icon drawn from an <see cref="ImageSource"/>.</summary>
 public class ImageIcon : FrameworkElement
 {
