@@ -36,6 +36,7 @@ public sealed class SqlServerStandIn : IDisposable
             TcpClient client;
             try { client = await _listener.AcceptTcpClientAsync(_stop.Token); }
             catch (Exception) { return; }
+            client.NoDelay = true;
             var c = new TdsConnection(client, Engine, () => Interlocked.Increment(ref _spid));
             lock (_connections) _connections.Add(c);
             _ = Task.Run(async () =>

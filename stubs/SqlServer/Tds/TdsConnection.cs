@@ -87,23 +87,22 @@ internal sealed class TdsConnection(TcpClient client, SqlEngine engine, Func<int
     /// <summary>Writes a message as tabular-result packets of the negotiated size.</summary>
     private void Send(byte[] payload)
     {
-        lock (_stream)
+        int max = _packetSize - 8, id = 1;
+        var message = new MemoryStream();
+        for (int at = 0; at < payload.Length || at == 0; at += max)
         {
-            int max = _packetSize - 8, id = 1;
-            for (int at = 0; at < payload.Length || at == 0; at += max)
-            {
-                int len = Math.Min(max, payload.Length - at);
-                var packet = new byte[len + 8];
-                packet[0] = Tabular;
-                packet[1] = at + len >= payload.Length ? StatusEom : (byte)0;
-                BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(2), (ushort)packet.Length);
-                BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(4), (ushort)_spid);
-                packet[6] = (byte)id++;
-                payload.AsSpan(at, len).CopyTo(packet.AsSpan(8));
-                _stream.Write(packet);
-                if (len == 0) break;
-            }
+            int len = Math.Min(max, payload.Length - at);
+            var header = new byte[8];
+            header[0] = Tabular;
+            header[1] = at + len >= payload.Length ? StatusEom : (byte)0;
+            BinaryPrimitives.WriteUInt16BigEndian(header.AsSpan(2), (ushort)(len + 8));
+            BinaryPrimitives.WriteUInt16BigEndian(header.AsSpan(4), (ushort)_spid);
+            header[6] = (byte)id++;
+            message.Write(header);
+            message.Write(payload, at, len);
+            if (len == 0) break;
         }
+        lock (_stream) _stream.Write(message.GetBuffer(), 0, (int)message.Length);
     }
 
     /// <summary>VERSION, ENCRYPTION = ENCRYPT_NOT_SUP, INSTOPT, MARS off.</summary>
