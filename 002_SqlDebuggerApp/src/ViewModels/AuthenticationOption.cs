@@ -1,12 +1,9 @@
 using System.Text.Json;
-using ICSharpCode.AvalonEdit.Document;
-using ICSharpCode.AvalonEdit.Folding;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Nornetix.Feedback;
 using Microsoft.Win32;
 using SqlDebugger.App.Models;
 using SqlDebugger.App.Services;
-using SqlDebugger.Engine;
 
 namespace SqlDebugger.App.ViewModels;
 

@@ -193,7 +193,7 @@ public partial class ConnectionViewModel : ObservableObject
             var info = ToInfo();
             // Connects without the chosen database, so a database that is missing or unreachable
             // doesn't stop the list from loading.
-            await using var conn = new SqlConnection(info.BuildConnectionString(database: false));
+            await using var conn = new SqlConnection(info.BuildConnectionString(includeDatabase: false));
             await conn.OpenAsync();
             // state = 0 keeps only online databases. User databases come first and system
             // databases (database_id 1 to 4) last, each group by name.
