@@ -259,7 +259,7 @@ public sealed partial class Executor(Session session, IBatchSink sink, string so
     {
         switch (s)
         {
-            case DeclareVariableStatement d:
+            case DeclareVariableStatement d when d.Declarations.All(e => e.DataType is not null):
                 foreach (var e in d.Declarations)
                 {
                     // A DECLARE inside a loop keeps the value; its initializer assigns again.
@@ -344,7 +344,8 @@ public sealed partial class Executor(Session session, IBatchSink sink, string so
             for (int i = 0; i < sets.Count; i++)
                 Assign(Var(scope, sets[i].Variable.Name), values[i], sets[i].AssignmentKind);
         }
-        Affected(row ? 1 : 0);
+        // An assigning SELECT sends no rows and no row count.
+        Session.RowCount = row ? 1 : 0;
     }
 
     /// <summary>Runs a query: one without FROM here, any other in the relational part.</summary>

@@ -16,7 +16,7 @@ public sealed partial class Executor
     {
         switch (e)
         {
-            case NullLiteral: return Val.Null(Types.Int);
+            case NullLiteral: return Val.Null(Types.Null);
             case IntegerLiteral i:
                 return int.TryParse(i.Value, NumberStyles.None, Inv, out var n) ? Val.Of(n) : Decimal(i.Value);
             case NumericLiteral d: return Decimal(d.Value);
@@ -137,13 +137,13 @@ public sealed partial class Executor
             return new(op == UnaryExpressionType.Negative
                 ? v.Data switch
                 {
-                    SqlInt32 i => -i, SqlInt64 i => -i, SqlInt16 i => -i, SqlByte b => -new SqlInt16(b.Value),
+                    SqlInt32 i => (object)-i, SqlInt64 i => -i, SqlInt16 i => -i, SqlByte b => -new SqlInt16(b.Value),
                     SqlDecimal d => -d, SqlMoney m => -m, SqlDouble d => -d, SqlSingle f => -f,
                     _ => throw Incompatible(v.Type, "-", null),
                 }
                 : v.Data switch
                 {
-                    SqlInt32 i => ~i, SqlInt64 i => ~i, SqlInt16 i => ~i, SqlByte b => ~b, SqlBoolean b => !b,
+                    SqlInt32 i => (object)~i, SqlInt64 i => ~i, SqlInt16 i => ~i, SqlByte b => ~b, SqlBoolean b => !b,
                     _ => throw Incompatible(v.Type, "~", null),
                 }, v.Data is SqlByte && op == UnaryExpressionType.Negative ? Types.SmallInt : v.Type);
         }
@@ -165,6 +165,8 @@ public sealed partial class Executor
     /// concatenate, integer division truncates, decimals follow SQL Server's precision and scale rules.</summary>
     public Val Arithmetic(BinaryExpressionType op, Val a, Val b)
     {
+        if (a.Type == Types.Null) a = Val.Null(b.Type);
+        if (b.Type == Types.Null) b = Val.Null(a.Type);
         if (Types.IsString(a.Type) && Types.IsString(b.Type))
         {
             if (op != BinaryExpressionType.Add) throw Incompatible(a.Type, OpName(op), b.Type);
