@@ -18,7 +18,10 @@ public sealed partial class Executor
         {
             case NullLiteral: return Val.Null(Types.Null);
             case IntegerLiteral i:
-                return int.TryParse(i.Value, NumberStyles.None, Inv, out var n) ? Val.Of(n) : Decimal(i.Value);
+                // An integer constant takes part in decimal arithmetic with the precision of its digits.
+                return int.TryParse(i.Value, NumberStyles.None, Inv, out var n)
+                    ? new(new SqlInt32(n), Types.Int with { Precision = (byte)i.Value.TrimStart('0').Length })
+                    : Decimal(i.Value);
             case NumericLiteral d: return Decimal(d.Value);
             case RealLiteral r: return new(new SqlDouble(double.Parse(r.Value, NumberStyles.Float, Inv)), Types.Float);
             case MoneyLiteral m: return new(new SqlMoney(decimal.Parse(m.Value.TrimStart('$', '£', '€', '¥'), NumberStyles.Number, Inv)), Types.Money);
@@ -186,6 +189,7 @@ public sealed partial class Executor
         if (bitwise && !(Types.IsInteger(a.Type) || Types.IsString(a.Type)) | !(Types.IsInteger(b.Type) || Types.IsString(b.Type)))
             throw Incompatible(a.Type, OpName(op), b.Type);
         if (hi.Name == "bit" && !bitwise) hi = Types.Int;
+        if (Types.IsInteger(hi)) hi = new(hi.Name);
         Val x, y;
         if (hi.Name is "numeric" or "decimal")
         {

@@ -320,7 +320,12 @@ public sealed partial class Executor
     private static long Trunc(DateTime d, long unit) => d.Ticks / unit * unit;
 
     /// <summary>A date part argument: written as a bare word (parsed as a column name) or a string.</summary>
-    private string Part(ScalarExpression e) => (e is ColumnReferenceExpression c ? c.MultiPartIdentifier.Identifiers[^1].Value : Values.ToText(Eval(e, new Scope()))).ToLowerInvariant();
+    private string Part(ScalarExpression e) => (e switch
+    {
+        ColumnReferenceExpression c => c.MultiPartIdentifier.Identifiers[^1].Value,
+        IdentifierLiteral i => i.Value,
+        _ => Values.ToText(Eval(e, new Scope())),
+    }).ToLowerInvariant();
 
     private static DateTime Moment(Val v) => Values.Convert(v.Data is SqlString ? Values.Convert(v, Types.DateTime2()) : v, Types.DateTime2()).Data is DateTime d ? d : DateTime.MinValue;
 
