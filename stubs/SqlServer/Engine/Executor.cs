@@ -73,10 +73,47 @@ public sealed partial class Executor(Session session, IBatchSink sink, string so
         var scope = new Scope();
         foreach (var p in parameters)
             scope.Declare(p.Name, p.Type, p.Value);
-        try { RunList(statements, scope); }
+        try
+        {
+            Undeclared(statements, parameters);
+            RunList(statements, scope);
+        }
         catch (TsqlException e) { Report(e); }
         catch (BatchEnd) { }
         finally { OnScopeEnd(scope); }
+    }
+
+    /// <summary>SQL Server compiles a batch before it runs it: a variable used before any DECLARE of it stops the
+    /// whole batch with 137 (1087 for a table variable).</summary>
+    private static void Undeclared(IList<TSqlStatement> statements, IReadOnlyList<RpcParameter> parameters)
+    {
+        var v = new Declarations();
+        foreach (var s in statements.Where(s => s is not ProcedureStatementBodyBase))
+            s.Accept(v);
+        foreach (var r in v.Uses)
+            if (!parameters.Any(p => string.Equals(p.Name, r.Name, StringComparison.OrdinalIgnoreCase))
+                && !v.Declared.Any(d => string.Equals(d.Name, r.Name, StringComparison.OrdinalIgnoreCase) && d.Offset < r.StartOffset)
+                && !v.Skipped.Contains(r))
+            {
+                var e = Errors.UnknownVariable(r.Name, v.Tables.Contains(r));
+                e.Line = r.StartLine;
+                e.Procedure = "";
+                throw e;
+            }
+    }
+
+    private sealed class Declarations : TSqlFragmentVisitor
+    {
+        public List<(string Name, int Offset)> Declared { get; } = [];
+        public List<VariableReference> Uses { get; } = [];
+        public HashSet<VariableReference> Skipped { get; } = [];
+        public HashSet<VariableReference> Tables { get; } = [];
+        public override void Visit(DeclareVariableElement node) { if (node is not ProcedureParameter) Declared.Add((node.VariableName.Value, node.StartOffset)); }
+        public override void Visit(DeclareTableVariableBody node) => Declared.Add((node.VariableName.Value, node.StartOffset));
+        public override void Visit(VariableReference node) => Uses.Add(node);
+        // EXEC p @name = …: @name is the procedure's parameter.
+        public override void Visit(ExecuteParameter node) { if (node.Variable is not null) Skipped.Add(node.Variable); }
+        public override void Visit(VariableTableReference node) => Tables.Add(node.Variable);
     }
 
     /// <summary>Runs a procedure's or function's body in its own scope (made by the caller, with the parameters
@@ -363,12 +400,16 @@ public sealed partial class Executor(Session session, IBatchSink sink, string so
         {
             if (q.SelectElements[i] is not SelectScalarExpression e) throw Errors.Raise(263, "Must specify table to select from.", 1, 15);
             var v = Eval(e.Expression, scope, outer);
-            cols.Add(new ResultColumn(e.ColumnName?.Value ?? (e.Expression as ColumnReferenceExpression)?.MultiPartIdentifier.Identifiers[^1].Value ?? "", v.Type));
+            cols.Add(new ResultColumn(ColumnName(e), v.Type));
             row[i] = v.Data;
         }
         bool keep = q.WhereClause is null || Test(q.WhereClause.SearchCondition, scope, outer).IsTrue;
         return new RowSet(cols, keep ? [row] : []);
     }
+
+    /// <summary>A select-list column's name: its alias, a column reference's last part, else none.</summary>
+    public static string ColumnName(SelectScalarExpression e) =>
+        e.ColumnName?.Value ?? (e.Expression as ColumnReferenceExpression)?.MultiPartIdentifier?.Identifiers[^1].Value ?? "";
 
     private void RaiseError(RaiseErrorStatement r, Scope scope)
     {
