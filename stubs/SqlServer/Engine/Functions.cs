@@ -38,8 +38,6 @@ public sealed partial class Executor
             case "DB_NAME" when ps.Count == 0: return Val.Of(Session.Database, 128);
             case "SUSER_SNAME" or "SUSER_NAME" or "SYSTEM_USER" or "ORIGINAL_LOGIN": return Val.Of("sa", 128);
             case "USER_NAME" or "CURRENT_USER" or "SESSION_USER" or "USER": return Val.Of("dbo", 128);
-            case "HOST_NAME": return Val.Of(Environment.MachineName, 128);
-            case "APP_NAME": return Val.Of("", 128);
             case "NEWID": return new(new SqlGuid(Guid.NewGuid()), Types.Guid);
             // null handling
             case "ISNULL":
@@ -47,30 +45,11 @@ public sealed partial class Executor
                 var a = A(0);
                 return a.IsNull ? Values.Convert(A(1), a.Type) : a;
             }
-            case "CHOOSE":
-            {
-                int k = I(0);
-                return k >= 1 && k < ps.Count ? A(k) : Val.Null(Types.Int);
-            }
             // strings
             case "LEN":
             {
                 var a = A(0);
                 return a.IsNull ? Val.Null(Types.Int) : Val.Of(Values.ToText(a).TrimEnd(' ').Length);
-            }
-            case "DATALENGTH":
-            {
-                var a = A(0);
-                if (a.IsNull) return Val.Null(Types.Int);
-                return Val.Of(a.Data switch
-                {
-                    SqlString s => Types.IsUnicode(a.Type) ? s.Value.Length * 2 : s.Value.Length,
-                    SqlBinary b => b.Length,
-                    SqlByte or SqlBoolean => 1, SqlInt16 => 2, SqlInt32 or SqlSingle or SqlDateTime when a.Type.Name != "datetime" => 4,
-                    SqlDecimal d => d.Precision <= 9 ? 5 : d.Precision <= 19 ? 9 : d.Precision <= 28 ? 13 : 17,
-                    SqlGuid => 16, DateTime when a.Type.Name == "date" => 3,
-                    _ => 8,
-                });
             }
             case "UPPER" or "LOWER" or "LTRIM" or "RTRIM" or "TRIM" or "REVERSE":
             {
@@ -113,66 +92,19 @@ public sealed partial class Executor
                 var s = Values.ToText(a);
                 return Val.Of(start > s.Length ? 0 : s.IndexOf(Values.ToText(f), start - 1, StringComparison.OrdinalIgnoreCase) + 1);
             }
-            case "REPLICATE":
-            {
-                var a = A(0);
-                var n = A(1);
-                if (AnyNull(a, n) || ToInt(n) < 0) return Str(null, a.Type);
-                return Str(string.Concat(Enumerable.Repeat(Values.ToText(a), ToInt(n))), a.Type with { Length = -1 });
-            }
-            case "SPACE": return Val.Of(new string(' ', Math.Max(I(0), 0)), 8000) with { Type = Types.VarChar(8000) };
-            case "STUFF":
-            {
-                var a = A(0);
-                if (a.IsNull) return Str(null, a.Type);
-                var s = Values.ToText(a);
-                int start = I(1), len = I(2);
-                if (start < 1 || start > s.Length || len < 0) return Str(null, a.Type);
-                return Str(s[..(start - 1)] + S(3) + s[Math.Min(s.Length, start - 1 + len)..], a.Type with { Length = -1 });
-            }
             case "CONCAT":
             {
                 var vs = ps.Select((_, i) => A(i)).ToList();
                 return new(new SqlString(string.Concat(vs.Select(v => Values.ToText(v)))), vs.Any(v => Types.IsUnicode(v.Type)) ? Types.NVarChar(4000) : Types.VarChar(8000));
             }
-            case "CONCAT_WS":
-            {
-                var sep = S(0);
-                var vs = ps.Skip(1).Select((_, i) => A(i + 1)).Where(v => !v.IsNull).Select(v => Values.ToText(v));
-                return Val.Of(string.Join(sep, vs));
-            }
-            case "QUOTENAME":
-            {
-                var a = A(0);
-                if (a.IsNull) return Val.Of(null, 258);
-                var q = ps.Count > 1 ? S(1) : "[";
-                var (open, close) = q switch { "[" or "]" => ("[", "]"), "\"" => ("\"", "\""), "'" => ("'", "'"), "(" or ")" => ("(", ")"), "<" or ">" => ("<", ">"), "{" or "}" => ("{", "}"), "`" => ("`", "`"), _ => (null, null) };
-                return open is null ? Val.Of(null, 258) : Val.Of(open + Values.ToText(a).Replace(close!, close + close) + close, 258);
-            }
-            case "CHAR" or "NCHAR":
-            {
-                var a = A(0);
-                return a.IsNull ? Val.Null(Types.VarChar(1)) : new(new SqlString(((char)ToInt(a)).ToString()), name == "CHAR" ? new SqlType("char", 1) : new SqlType("nchar", 1));
-            }
-            case "ASCII" or "UNICODE":
-            {
-                var s = A(0);
-                return s.IsNull || Values.ToText(s).Length == 0 ? Val.Null(Types.Int) : Val.Of((int)Values.ToText(s)[0]);
-            }
-            case "STR":
-            {
-                var a = A(0);
-                if (a.IsNull) return Val.Null(Types.VarChar(10));
-                int len = ps.Count > 1 ? I(1) : 10, dec = ps.Count > 2 ? I(2) : 0;
-                var text = Math.Round(Values.ToDouble(Values.Convert(a, Types.Float)), dec, MidpointRounding.AwayFromZero).ToString("F" + dec, Inv);
-                return new(new SqlString(text.Length > len ? new string('*', len) : text.PadLeft(len)), Types.VarChar(len));
-            }
-            case "ISNUMERIC":
-            {
-                var a = A(0);
-                return Val.Of(!a.IsNull && (Types.IsNumeric(a.Type) || double.TryParse(Values.ToText(a).Trim(), System.Globalization.NumberStyles.Any, Inv, out _)) ? 1 : 0);
-            }
             // numbers
+            case "POWER":
+            {
+                Val a = A(0), b = A(1);
+                if (AnyNull(a, b)) return Val.Null(Types.Float);
+                var r = new Val(new SqlDouble(Math.Pow(Values.ToDouble(Values.Convert(a, Types.Float)), Values.ToDouble(Values.Convert(b, Types.Float)))), Types.Float);
+                return Types.IsExact(a.Type) ? Values.Convert(r, Types.IsInteger(a.Type) ? (a.Type.Name == "bigint" ? Types.BigInt : Types.Int) : a.Type) : r;
+            }
             case "ABS" or "CEILING" or "FLOOR" or "SIGN":
             {
                 var a = A(0);
@@ -205,43 +137,16 @@ public sealed partial class Executor
                 var r = truncate ? SqlDecimal.Truncate(m, places) : SqlDecimal.Round(m, places);
                 return Values.Convert(new(r, Types.Numeric(38, r.Scale)), a.Type.Name == "bit" ? Types.Int : a.Type);
             }
-            case "POWER" or "SQRT" or "EXP" or "LOG" or "LOG10" or "SQUARE" or "PI" or "RAND":
-            {
-                if (name == "PI") return new(new SqlDouble(Math.PI), Types.Float);
-                if (name == "RAND") return new(new SqlDouble(ps.Count > 0 ? new Random(I(0)).NextDouble() : Random.Shared.NextDouble()), Types.Float);
-                var a = A(0);
-                var b = name == "POWER" ? A(1) : default;
-                if (a.IsNull || name == "POWER" && b.IsNull) return Val.Null(Types.Float);
-                double x = Values.ToDouble(Values.Convert(a, Types.Float));
-                double r = name switch
-                {
-                    "POWER" => Math.Pow(x, Values.ToDouble(Values.Convert(b, Types.Float))), "SQRT" => Math.Sqrt(x), "EXP" => Math.Exp(x),
-                    "LOG" => Math.Log(x), "LOG10" => Math.Log10(x), _ => x * x,
-                };
-                if (double.IsNaN(r) || double.IsInfinity(r)) throw Errors.Raise(3623, "An invalid floating point operation occurred.");
-                return name == "POWER" && !Types.IsString(a.Type) && a.Type.Name is not ("float" or "real")
-                    ? Values.Convert(new(new SqlDouble(r), Types.Float), Types.IsInteger(a.Type) ? (a.Type.Name == "bigint" ? Types.BigInt : Types.Int) : a.Type)
-                    : new(new SqlDouble(r), Types.Float);
-            }
             // dates
             case "GETDATE" or "CURRENT_TIMESTAMP": return new(new SqlDateTime(now), Types.DateTime);
             case "GETUTCDATE": return new(new SqlDateTime(DateTime.UtcNow), Types.DateTime);
             case "SYSDATETIME": return new(now, Types.DateTime2());
             case "SYSUTCDATETIME": return new(DateTime.UtcNow, Types.DateTime2());
             case "SYSDATETIMEOFFSET": return new(DateTimeOffset.Now, new SqlType("datetimeoffset", 0, 0, 7));
-            case "YEAR" or "MONTH" or "DAY":
+            case "YEAR" or "MONTH" or "DAY" or "DATEPART":
             {
-                var d = A(0);
-                return d.IsNull ? Val.Null(Types.Int) : Val.Of(DatePart(name.ToLowerInvariant(), Moment(d)));
-            }
-            case "DATEPART" or "DATENAME":
-            {
-                var d = A(1);
-                if (d.IsNull) return name == "DATEPART" ? Val.Null(Types.Int) : Val.Of(null, 30);
-                string part = Part(ps[0]);
-                var m = Moment(d);
-                if (name == "DATEPART") return Val.Of(DatePart(part, m));
-                return Val.Of(part is "month" or "mm" or "m" ? m.ToString("MMMM", Inv) : part is "weekday" or "dw" or "w" ? m.DayOfWeek.ToString() : DatePart(part, m).ToString(Inv), 30);
+                var d = A(name == "DATEPART" ? 1 : 0);
+                return d.IsNull ? Val.Null(Types.Int) : Val.Of(DatePart(name == "DATEPART" ? Part(ps[0]) : name.ToLowerInvariant(), Moment(d)));
             }
             case "DATEADD":
             {
@@ -260,18 +165,16 @@ public sealed partial class Executor
                         "month" or "mm" or "m" => m.AddMonths((int)k), "day" or "dd" or "d" or "dayofyear" or "dy" or "y" or "weekday" or "dw" or "w" => m.AddDays(k),
                         "week" or "wk" or "ww" => m.AddDays(7 * k), "hour" or "hh" => m.AddHours(k), "minute" or "mi" or "n" => m.AddMinutes(k),
                         "second" or "ss" or "s" => m.AddSeconds(k), "millisecond" or "ms" => m.AddMilliseconds(k),
-                        "microsecond" or "mcs" => m.AddTicks(k * 10), "nanosecond" or "ns" => m.AddTicks(k / 100),
                         _ => throw Errors.Raise(155, $"'{part}' is not a recognized dateadd option.", 1, 15),
                     };
                 }
                 catch (ArgumentOutOfRangeException) { throw Errors.Raise(517, "Adding a value to a 'datetime' column caused an overflow."); }
                 return Values.Convert(new(m, Types.DateTime2()), d.Type);
             }
-            case "DATEDIFF" or "DATEDIFF_BIG":
+            case "DATEDIFF":
             {
                 Val a = A(1), b = A(2);
-                var t = name == "DATEDIFF" ? Types.Int : Types.BigInt;
-                if (AnyNull(a, b)) return Val.Null(t);
+                if (AnyNull(a, b)) return Val.Null(Types.Int);
                 DateTime x = Moment(a), y = Moment(b);
                 string part = Part(ps[0]);
                 long diff = part switch
@@ -284,33 +187,11 @@ public sealed partial class Executor
                     "minute" or "mi" or "n" => (Trunc(y, TimeSpan.TicksPerMinute) - Trunc(x, TimeSpan.TicksPerMinute)) / TimeSpan.TicksPerMinute,
                     "second" or "ss" or "s" => (Trunc(y, TimeSpan.TicksPerSecond) - Trunc(x, TimeSpan.TicksPerSecond)) / TimeSpan.TicksPerSecond,
                     "millisecond" or "ms" => (Trunc(y, TimeSpan.TicksPerMillisecond) - Trunc(x, TimeSpan.TicksPerMillisecond)) / TimeSpan.TicksPerMillisecond,
-                    "microsecond" or "mcs" => (y.Ticks - x.Ticks) / 10,
-                    "nanosecond" or "ns" => (y.Ticks - x.Ticks) * 100,
                     _ => throw Errors.Raise(155, $"'{part}' is not a recognized datediff option.", 1, 15),
                 };
-                if (name == "DATEDIFF" && diff is > int.MaxValue or < int.MinValue)
+                if (diff is > int.MaxValue or < int.MinValue)
                     throw Errors.Raise(535, "The datediff function resulted in an overflow. The number of dateparts separating two date/time instances is too large. Try to use datediff with a less precise datepart.");
-                return name == "DATEDIFF" ? Val.Of((int)diff) : Val.Of(diff);
-            }
-            case "EOMONTH":
-            {
-                var d = A(0);
-                if (d.IsNull) return Val.Null(Types.Date);
-                var m = Moment(d).AddMonths(ps.Count > 1 ? I(1) : 0);
-                return new(new DateTime(m.Year, m.Month, DateTime.DaysInMonth(m.Year, m.Month)), Types.Date);
-            }
-            case "DATEFROMPARTS":
-            {
-                var vs = ps.Select((_, i) => A(i)).ToList();
-                if (AnyNull([.. vs])) return Val.Null(Types.Date);
-                try { return new(new DateTime(ToInt(vs[0]), ToInt(vs[1]), ToInt(vs[2])), Types.Date); }
-                catch (ArgumentOutOfRangeException) { throw Errors.Raise(289, "Cannot construct data type date, some of the arguments have values which are not valid."); }
-            }
-            case "ISDATE":
-            {
-                var a = A(0);
-                try { return Val.Of(!a.IsNull && !Values.Convert(a, Types.DateTime).IsNull ? 1 : 0); }
-                catch (TsqlException) { return Val.Of(0); }
+                return Val.Of((int)diff);
             }
             default:
                 return null;
@@ -334,7 +215,7 @@ public sealed partial class Executor
         "year" or "yy" or "yyyy" => m.Year, "quarter" or "qq" or "q" => (m.Month - 1) / 3 + 1, "month" or "mm" or "m" => m.Month,
         "dayofyear" or "dy" or "y" => m.DayOfYear, "day" or "dd" or "d" => m.Day, "week" or "wk" or "ww" => Inv.Calendar.GetWeekOfYear(m, System.Globalization.CalendarWeekRule.FirstDay, DayOfWeek.Sunday),
         "weekday" or "dw" or "w" => (int)m.DayOfWeek + 1, "hour" or "hh" => m.Hour, "minute" or "mi" or "n" => m.Minute, "second" or "ss" or "s" => m.Second,
-        "millisecond" or "ms" => m.Millisecond, "microsecond" or "mcs" => (int)(m.Ticks % TimeSpan.TicksPerSecond / 10), "nanosecond" or "ns" => (int)(m.Ticks % TimeSpan.TicksPerSecond * 100),
+        "millisecond" or "ms" => m.Millisecond,
         _ => throw Errors.Raise(155, $"'{part}' is not a recognized datepart option.", 1, 15),
     };
 }
