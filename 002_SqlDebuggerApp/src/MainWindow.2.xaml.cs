@@ -205,9 +205,9 @@ public partial class MainWindow : FluentWindow
 
     // --- variables and the call stack ---
 
-    void ShowVariables(Frame f, IReadOnlyList<string> changed)
+    void ShowVariables(Frame f, IReadOnlyList<string>? changed = null)
     {
-        var changedNow = new HashSet<string>(changed, StringComparer.OrdinalIgnoreCase);
+        var changedNow = new HashSet<string>(changed ?? [], StringComparer.OrdinalIgnoreCase);
         var owner = f.ObjectName ?? "the batch";
         var selected = (VariablesGrid.SelectedItem as VariableRow)?.Name;
         // Values from the previous stop of this same frame, keyed by frame id, so a change is

@@ -6,7 +6,6 @@ using System.Windows.Threading;
 using Nornetix.Feedback;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Document;
-using SqlDebugger.Engine;
 using SqlInterp;
 using Wpf.Ui.Controls;
 using Sql = SqlInterp.Sql;

@@ -11,8 +11,6 @@ using Microsoft.Data.SqlClient;
 using Nornetix.Feedback;
 using Nornetix.Feedback.ViewModels;
 using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Folding;
-using ICSharpCode.AvalonEdit.Highlighting;
 using Wpf.Ui.Controls;
 using DataGrid = System.Windows.Controls.DataGrid;
 using DataGridCell = System.Windows.Controls.DataGridCell;

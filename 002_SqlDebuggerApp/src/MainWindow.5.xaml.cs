@@ -4,9 +4,8 @@ using Wpf.Ui.Controls;
 
 namespace SqlDebugger.App
 {
-    public partial class MainWindow : FluentWindow, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class MainWindow : FluentWindow
     {
-        sealed partial record DbColumn(int ObjectId, string Name, string Type, bool Nullable, bool PrimaryKey, bool Identity);
         sealed record DbParam(int ObjectId, string Name, string Type, bool Output);
 
         /// <summary>

@@ -5,15 +5,12 @@ using System.Windows.Threading;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
-using ICSharpCode.AvalonEdit.Highlighting;
-using ICSharpCode.AvalonEdit.Highlighting.Xshd;
 using SqlDebugger.App.Services;
 using SqlDebugger.App.Models;
 using SqlDebugger.App.ViewModels;
 using SqlDebugger.App.Views;
 using Wpf.Ui.Controls;
 using SqlInterp;
-using SqlInterp.Interpreter;
 namespace SqlDebugger.App;
 
 using MBox = System.Windows.MessageBox;
@@ -29,7 +26,7 @@ public partial class MainWindow
     /// query, and a procedure or scalar function opens as source and, when debug is true, also
     /// primes the Batch tab for a run.
     /// </summary>
-    async Task OpenSelectedAsync(bool debug)
+    async Task OpenSelectedAsync(bool debug = true)
     {
         if (_it is null) return;
         var item = ObjectTree.SelectedItem as System.Windows.Controls.TreeViewItem;
@@ -85,7 +82,7 @@ public partial class MainWindow
             {
                 // Open tabs of the same module are closed first so the fresh source is the only
                 // one breakpoints attach to.
-                foreach (var d in _docs.Values.Where(d => d.Module?.ObjectId == module.ObjectId).ToList()) CloseDocument(d);
+                foreach (var d in _docs.Values.Where(d => Same(d.Module, module.Name)).ToList()) CloseDocument(d);
                 // Azure SQL Database gets no start database; elsewhere the batch starts in the
                 // module's database.
                 await SetStartDatabaseAsync(_azureSqlDatabase ? null : module.Database);

@@ -135,7 +135,7 @@ public partial class MainWindow : FluentWindow
         switch (key)
         {
             case Key.F5 when mods == ModifierKeys.Shift: Stop(); break;
-            case Key.F5 when mods == ModifierKeys.None: StartOrResume(StepMode.Continue); break;
+            case Key.F5 when mods == ModifierKeys.None: StartOrResume(StepMode.Run); break;
             case Key.F9 when mods == ModifierKeys.None: ToggleAtCaret(); break;
             case Key.F10 when mods == ModifierKeys.Alt: Apply(); break;
             case Key.F10 when mods == (ModifierKeys.Control | ModifierKeys.Shift): NextStatement(); break;

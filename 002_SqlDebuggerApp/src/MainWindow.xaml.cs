@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using ICSharpCode.AvalonEdit.Rendering;
+using Frame = SqlInterp.Frame;
 using SqlDebugger.App.Models;
 using SqlDebugger.App.Services;
 using SqlDebugger.App.Views;
@@ -51,7 +52,7 @@ public partial class MainWindow
 
     // --------------------------------------------------------------- Feedback
 
-    private void Feedback_Click(object? sender, RoutedEventArgs e) => _feedback?.OpenPage(Nornetix.Feedback.FeedbackTab.Compose, 0);
+    private void Feedback_Click(object? sender, RoutedEventArgs e) => _feedback?.OpenPage(Nornetix.Feedback.FeedbackTab.Feedback, 0);
 
     // A single non-modal feedback window: it stays open while you run and debug.
     private void ShowFeedbackPage(object page)
@@ -196,7 +197,7 @@ public partial class MainWindow
         {
             Status("Connecting to " + info.DisplayName + "…");
             // The debugger reads through a connection that declares read-only application intent.
-            string connectionString = info.BuildConnectionString(applicationIntentReadOnly: true);
+            string connectionString = info.BuildConnectionString();
             fresh = await Conn.OpenAsync(connectionString, _connectCts.Token);
             var interpreter = await Interpreter.CreateAsync(fresh);
             // Creating the interpreter takes no token, so a cancel pressed during it is noticed
@@ -437,9 +438,9 @@ public partial class MainWindow
     // ------------------------------------------------------------------ Debug
 
     private void Start_Click(object? sender, RoutedEventArgs e) => StartOrResume(StepMode.Run);
-    private void Into_Click(object? sender, RoutedEventArgs e) => StartOrResume(StepMode.StepInto);
-    private void Over_Click(object? sender, RoutedEventArgs e) => StartOrResume(StepMode.StepOver);
-    private void Out_Click(object? sender, RoutedEventArgs e) => StartOrResume(StepMode.StepOut);
+    private void Into_Click(object? sender, RoutedEventArgs e) => StartOrResume(StepMode.Into);
+    private void Over_Click(object? sender, RoutedEventArgs e) => StartOrResume(StepMode.Over);
+    private void Out_Click(object? sender, RoutedEventArgs e) => StartOrResume(StepMode.Out);
     private void Stop_Click(object? sender, RoutedEventArgs e) => Stop();
 
     // "Pause" asks the running batch to stop at the next statement; it only does
@@ -447,7 +448,7 @@ public partial class MainWindow
     private void Pause_Click(object sender, RoutedEventArgs e)
     {
         if (!_running || _it == null) return;
-        _it.Mode = StepMode.StepInto;
+        _it.Mode = StepMode.Into;
         Status("Pausing at the next statement…");
     }
 
@@ -498,7 +499,7 @@ public partial class MainWindow
         _running = true;
         // Every stepping command begins with StepInto, so it stops at the first statement; only
         // Run goes straight to the first breakpoint.
-        _it.Mode = mode == StepMode.Run ? StepMode.Run : StepMode.StepInto;
+        _it.Mode = mode == StepMode.Run ? StepMode.Run : StepMode.Into;
         _it.OnError = PauseOnErrorsBox.IsChecked == true ? OnError : null;
         _it.Warnings.Clear();
         _log.Clear();
@@ -561,7 +562,7 @@ public partial class MainWindow
             if (_lastFrame is { } last)
             {
                 ShowVariables(last);
-                await RefreshWatchesAsync(last, final: false);
+                await RefreshWatchesAsync(last, paused: false);
             }
             _frames.Clear();
             ShowOutput();
@@ -620,7 +621,7 @@ public partial class MainWindow
     {
         if (!_running) return;
         _stopRequested = true;
-        if (_it != null) _it.Mode = StepMode.StepInto;
+        if (_it != null) _it.Mode = StepMode.Into;
         // Cancelling a pending wait throws in OnStop or OnError, which ends the run through the
         // OperationCanceledException path. A running statement notices _stopRequested on its next
         // callback instead.
@@ -645,7 +646,7 @@ public partial class MainWindow
         if (delay == 0 && !newFrame && now - _lastTraceTick < 40)
             return;
         _lastTraceTick = now;
-        ShowPosition(f, line, error: false, follow: true);
+        ShowPosition(f, line, error: false, running: true);
         if (delay > 0 || now - _lastVariablesTick >= 150)
         {
             _lastVariablesTick = now;
@@ -673,7 +674,7 @@ public partial class MainWindow
         Remember(s.Frame);
         _stop = s;
         _output = _it!.Output;
-        ShowPosition(s.Frame, s.Line, error: false, follow: false);
+        ShowPosition(s.Frame, s.Line, error: false, running: false);
         ShowVariables(s.Frame, s.Changed);
         ShowCallStack(s.Frame, s.Line);
         ShowOutput();
@@ -683,7 +684,7 @@ public partial class MainWindow
         // inside a button handler's TrySetResult.
         _stopWait = new TaskCompletionSource<StepMode>(TaskCreationOptions.RunContinuationsAsynchronously);
         UpdateUi();
-        await RefreshWatchesAsync(s.Frame, final: true); // the values as they are on the way into the statement
+        await RefreshWatchesAsync(s.Frame, paused: true); // the values as they are on the way into the statement
 
         try
         {
@@ -709,7 +710,7 @@ public partial class MainWindow
         Remember(e.Frame);
         _error = e;
         _output = _it!.Output;
-        ShowPosition(e.Frame, e.Line, error: true, follow: false);
+        ShowPosition(e.Frame, e.Line, error: true, running: false);
         ShowVariables(e.Frame);
         ShowCallStack(e.Frame, e.Line);
         ShowOutput();
@@ -727,7 +728,7 @@ public partial class MainWindow
 
         _errorWait = new TaskCompletionSource<ErrorAction>(TaskCreationOptions.RunContinuationsAsynchronously);
         UpdateUi();
-        await RefreshWatchesAsync(e.Frame, final: true);
+        await RefreshWatchesAsync(e.Frame, paused: true);
         try
         {
             return await _errorWait.Task;
@@ -745,12 +746,12 @@ public partial class MainWindow
 
     private void ErrorRetry_Click(object sender, RoutedEventArgs e) => AnswerError(ErrorAction.Retry);
     private void ErrorSkip_Click(object sender, RoutedEventArgs e) => AnswerError(ErrorAction.Skip);
-    private void ErrorAsServer_Click(object sender, RoutedEventArgs e) => AnswerError(ErrorAction.Rethrow);
+    private void ErrorAsServer_Click(object sender, RoutedEventArgs e) => AnswerError(ErrorAction.AsSqlServer);
     private void ErrorRewind_Click(object sender, RoutedEventArgs e)
     {
         // After rewinding, the run pauses at the first statement it reaches rather than running
         // on.
-        if (_it != null) _it.Mode = StepMode.StepInto;
+        if (_it != null) _it.Mode = StepMode.Into;
         Log("Back to BEGIN TRAN: the transaction was rolled back and the variables were put back.");
         AnswerError(ErrorAction.Rewind);
     }
@@ -773,7 +774,7 @@ public partial class MainWindow
         if (_stopWait is null || _it is null || !_it.CanRewindNow) return;
         _it.RequestRewind();
         Log("Back to BEGIN TRAN: the transaction was rolled back and the variables were put back.");
-        StartOrResume(StepMode.StepInto);
+        StartOrResume(StepMode.Into);
     }
 
     private void NextStatement_Click(object sender, RoutedEventArgs e) => NextStatement();

@@ -6,6 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 using Wpf.Ui.Controls;
 using SqlDebugger.App.Licensing;
 using SqlDebugger.App.Services;
+using LicenseManager = SqlDebugger.App.Licensing.LicenseManager;
 
 namespace SqlDebugger.App.ViewModels;
 
