@@ -165,6 +165,7 @@ public sealed partial class Executor(Session session, IBatchSink sink, string so
             case WhileStatement w:
                 while (Guard(s, scope, () => Test(w.Predicate, scope).IsTrue, out var go) && go)
                 {
+                    Cancel.ThrowIfCancellationRequested();
                     var f = Run(w.Statement, scope);
                     if (f == Flow.Break) break;
                     if (f == Flow.Return) return f;
