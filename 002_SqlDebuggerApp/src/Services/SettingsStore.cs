@@ -18,7 +18,7 @@ public static class SettingsStore
 
     static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
-    static string? Override => Environment.GetEnvironmentVariable(OverrideVariable) is { Length: > 0 } dir && !string.IsNullOrWhiteSpace(dir) ? dir : null;
+    static string? Override => Environment.GetEnvironmentVariable(OverrideVariable) is { } dir && !string.IsNullOrWhiteSpace(dir) ? dir : null;
 
     public static bool IsOverridden => Override is not null;
 
