@@ -99,7 +99,7 @@ public partial class MainWindow
                 Online = Sql.ToInt(row[2]) == 0,
                 Accessible = Sql.ToInt(row[3]) == 1,
             });
-        foreach (var c in _catalogs.Where(c => Same(c.Name, _databaseName) || wasLoaded.Contains(c.Name)).ToList())
+        foreach (var c in _catalogs.Where(c => Same(c.Name, _databaseName) || (!_azureSqlDatabase && wasLoaded.Contains(c.Name))).ToList())
             if (c.Online && c.Accessible) await LoadCatalogAsync(c);
         BuildTree();
     }
@@ -177,20 +177,12 @@ public partial class MainWindow
                 db.ToolTip = c.Online ? "Your login has no access to this database" : "The database is not online";
                 continue;
             }
-            if (c.Error is not null)
+            db.Expanded += Catalog_Expanded;
+            if (c.Error is not null || !c.Loaded)
             {
-                db.Items.Add(new TreeViewItem { Header = "Could not read it: " + c.Error, IsEnabled = false });
-                // Expanding again tries once more.
-                db.Items.Add(new TreeViewItem { Header = "…" });
+                // A placeholder, only so that an arrow appears; a catalog that could not be read says why.
+                db.Items.Add(new TreeViewItem { Header = c.Error is null ? "…" : "Could not read it: " + c.Error, IsEnabled = c.Error is null });
                 _lazyCatalogs[db] = c;
-                db.Expanded += Catalog_Expanded;
-                continue;
-            }
-            if (!c.Loaded)
-            {
-                db.Items.Add(new TreeViewItem { Header = "…" });   // a placeholder, only so that an arrow appears
-                _lazyCatalogs[db] = c;
-                db.Expanded += Catalog_Expanded;
                 continue;
             }
             var here = Same(c.Name, _databaseName);
@@ -206,6 +198,12 @@ public partial class MainWindow
     /// </summary>
     private int FillDatabase(TreeViewItem db, Catalog c, string filter, bool force)
     {
+        if (c.Error is not null)
+        {
+            db.Items.Add(new TreeViewItem { Header = "Could not read it: " + c.Error, IsEnabled = false });
+            _lazyCatalogs[db] = c;   // expanding it again tries once more
+            return 0;
+        }
         bool Match(DbObject o) => filter.Length == 0 || o.FullName.Contains(filter, StringComparison.OrdinalIgnoreCase);
         var found = 0;
         foreach (var (title, types) in new[]
