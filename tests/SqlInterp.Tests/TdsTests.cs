@@ -67,7 +67,7 @@ public class TdsTests(ServerFixture server)
     public async Task APooledConnectionIsBackInItsLoginDatabase()
     {
         string cs = server.NewDatabase();
-        await using (var c = await Conn.OpenAsync(cs)) await c.RunAsync("USE master;");
+        await using (var c = await Conn.OpenAsync(cs)) Assert.Empty((await c.RunAsync("USE master;")).Errors);
         await using var again = await Conn.OpenAsync(cs);
         Assert.Equal(new SqlConnectionStringBuilder(cs).InitialCatalog, Sql.Format(await again.ScalarAsync("SELECT DB_NAME();")));
     }
