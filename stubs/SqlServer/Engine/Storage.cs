@@ -104,7 +104,11 @@ public sealed partial class Session
 
     /// <summary>Records how to undo a change. Changes of table variables are undone only with their failing
     /// statement, never by ROLLBACK.</summary>
-    internal void Log(Action undo, bool tran = true) => _log.Add((undo, tran));
+    internal void Log(Action undo, bool tran = true)
+    {
+        // Outside a transaction and outside a statement's all-or-nothing run nothing can undo a change.
+        if (_tranCount > 0 || _atomic > 0) _log.Add((undo, tran));
+    }
 
     /// <summary>Runs one statement's changes all or nothing: a failure undoes what it did so far.</summary>
     internal void Atomic(Action work)
