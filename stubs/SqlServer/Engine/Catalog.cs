@@ -16,6 +16,7 @@ public sealed partial class Executor
     {
         string name = n.BaseIdentifier.Value;
         if (name.StartsWith('#')) return Session.Temp(name);
+        if (n.Count == 1 && Cte(name) is { } cte) return cte;
         if (n.DatabaseIdentifier is { } d && !Session.Engine.Databases.ContainsKey(d.Value)) return null;
         var db = DatabaseOf(n);
         string schema = n.SchemaIdentifier?.Value is { Length: > 0 } s ? s : "dbo";

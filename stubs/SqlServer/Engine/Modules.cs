@@ -22,10 +22,21 @@ public sealed partial class Executor
         if (n.SchemaIdentifier is { } schema && !Same(schema.Value, "dbo"))
             throw Errors.Raise(2760, $"The specified schema name \"{schema.Value}\" either does not exist or you do not have permission to use it.");
         var db = DatabaseOf(n);
-        // The definition is the statement's text as sent; an ALTER is kept as the CREATE it replaces.
-        string text = Source.Substring(s.StartOffset, s.FragmentLength);
+        // The definition is the batch's text as sent, with the comments around the statement; an ALTER is kept as
+        // the CREATE it replaces.
+        var tokens = s.ScriptTokenStream;
+        bool Blank(int i) => tokens[i].TokenType is TSqlTokenType.WhiteSpace or TSqlTokenType.SingleLineComment or TSqlTokenType.MultilineComment;
+        int first = s.FirstTokenIndex, last = s.LastTokenIndex;
+        while (first > 0 && Blank(first - 1)) first--;
+        while (last + 1 < tokens.Count && (Blank(last + 1) || tokens[last + 1].TokenType == TSqlTokenType.Semicolon)) last++;
+        int start = tokens[first].Offset;
+        string text = Source[start..(tokens[last].Offset + tokens[last].Text.Length)];
         bool alter = s is AlterProcedureStatement or AlterFunctionStatement or AlterViewStatement;
-        if (alter) text = "CREATE" + text[s.ScriptTokenStream[s.FirstTokenIndex].Text.Length..];
+        if (alter)
+        {
+            var keyword = tokens[s.FirstTokenIndex];
+            text = text[..(keyword.Offset - start)] + "CREATE" + text[(keyword.Offset - start + keyword.Text.Length)..];
+        }
         var parsed = new TSql170Parser(Session.QuotedIdentifier).Parse(new StringReader(text), out var errors);
         if (errors.Count > 0) throw Errors.Raise(102, errors[0].Message, 1, 15);
         var statement = ((TSqlScript)parsed).Batches[0].Statements[0];

@@ -379,9 +379,34 @@ public sealed partial class Executor
         return new RowSet(names.Select((n, i) => new ResultColumn(n, types[i])).ToList(), data);
     }
 
-    private void SelectStatement(SelectStatement s, Scope scope)
+    /// <summary>The common table expressions of the running statements, innermost last.</summary>
+    private readonly List<Dictionary<string, Table>> _ctes = [];
+
+    private Table? Cte(string name) => _ctes.Select(d => d.GetValueOrDefault(name)).LastOrDefault(t => t is not null);
+
+    /// <summary>Runs a statement with its WITH clause's tables computed first (not recursive).</summary>
+    private void WithCtes(WithCtesAndXmlNamespaces? with, Scope scope, Action run)
     {
-        if (s.WithCtesAndXmlNamespaces is not null) throw Errors.NotSupported("common table expressions");
+        if (with is null) { run(); return; }
+        var ctes = new Dictionary<string, Table>(StringComparer.OrdinalIgnoreCase);
+        _ctes.Add(ctes);
+        try
+        {
+            foreach (var c in with.CommonTableExpressions)
+            {
+                var rs = Query(c.QueryExpression, scope, null);
+                var cols = rs.Columns.Select((x, i) => new TableColumn(c.Columns.Count > i ? c.Columns[i].Value : x.Name, x.Type)).ToList();
+                ctes[c.ExpressionName.Value] = new Table(c.ExpressionName.Value, cols) { Rows = rs.Rows };
+            }
+            run();
+        }
+        finally { _ctes.Remove(ctes); }
+    }
+
+    private void SelectStatement(SelectStatement s, Scope scope) => WithCtes(s.WithCtesAndXmlNamespaces, scope, () => Select(s, scope));
+
+    private void Select(SelectStatement s, Scope scope)
+    {
         var q = s.QueryExpression;
         while (q is QueryParenthesisExpression p) q = p.QueryExpression;
         if (q is QuerySpecification spec && spec.SelectElements.Any(e => e is SelectSetVariable))

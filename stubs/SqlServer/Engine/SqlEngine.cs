@@ -12,9 +12,9 @@ public sealed partial class Executor
         switch (s)
         {
             case SelectStatement sel: SelectStatement(sel, scope); break;
-            case InsertStatement i: Session.Atomic(() => Insert(i.InsertSpecification, scope)); break;
-            case UpdateStatement u: Session.Atomic(() => Update(u.UpdateSpecification, scope)); break;
-            case DeleteStatement d: Session.Atomic(() => Delete(d.DeleteSpecification, scope)); break;
+            case InsertStatement i: WithCtes(i.WithCtesAndXmlNamespaces, scope, () => Session.Atomic(() => Insert(i.InsertSpecification, scope))); break;
+            case UpdateStatement u: WithCtes(u.WithCtesAndXmlNamespaces, scope, () => Session.Atomic(() => Update(u.UpdateSpecification, scope))); break;
+            case DeleteStatement d: WithCtes(d.WithCtesAndXmlNamespaces, scope, () => Session.Atomic(() => Delete(d.DeleteSpecification, scope))); break;
             case TruncateTableStatement t: Session.Atomic(() => Truncate(t, scope)); break;
             case CreateTableStatement c: CreateTable(c, scope); break;
             case DropTableStatement d: DropTable(d); break;
