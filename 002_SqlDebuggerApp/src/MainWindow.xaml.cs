@@ -196,7 +196,6 @@ public partial class MainWindow
         try
         {
             Status("Connecting to " + info.DisplayName + "…");
-            // The debugger reads through a connection that declares read-only application intent.
             string connectionString = info.BuildConnectionString();
             fresh = await Conn.OpenAsync(connectionString, _connectCts.Token);
             var interpreter = await Interpreter.CreateAsync(fresh);
