@@ -122,7 +122,11 @@ public sealed partial class Executor
                 if (spec.UniqueRowFilter == UniqueRowFilter.Distinct) Distinct(items, rows);
                 Order(spec.OrderByClause, scope, names, items, rows);
                 Top(spec.TopRowFilter, scope, items, rows);
-                return Result(names, rows, () => project.Select(p => p(items.Count > 0 ? items[0] : NullRow(spec, scope, outer))).ToArray());
+                return Result(names, rows, () =>
+                {
+                    var empty = NullRow(spec, scope, outer);
+                    return project.Select(p => { try { return p(empty); } catch (TsqlException) { return Val.Null(Types.Int); } }).ToArray();
+                });
             }
             case BinaryQueryExpression b:
             {

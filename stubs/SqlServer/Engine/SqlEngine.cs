@@ -53,7 +53,7 @@ public sealed partial class Executor
             {
                 case "SCOPE_IDENTITY": return Val.Of(scope.ScopeIdentity);
                 case "XACT_STATE": return new(new SqlInt16((short)Session.XactState), Types.SmallInt);
-                case "CURSOR_STATUS": return Val.Of(CursorStatus(Arg(0), Arg(1), scope));
+                case "CURSOR_STATUS": return new(new SqlInt16((short)CursorStatus(Arg(0), Arg(1), scope)), Types.SmallInt);
                 case "OBJECT_ID": return new(ObjectId(Arg(0), args.Length > 1 ? Arg(1) : null) is { } id ? new SqlInt32(id) : null, Types.Int);
                 case "OBJECT_NAME" or "OBJECT_SCHEMA_NAME":
                 {
@@ -62,8 +62,8 @@ public sealed partial class Executor
                     return Val.Of(name == "OBJECT_NAME" ? n : schema, 128);
                 }
                 case "DB_ID":
-                    return new(args.Length == 0 ? new SqlInt16((short)Session.CurrentDb.Id)
-                        : Session.Engine.Databases.TryGetValue(Arg(0), out var d) ? new SqlInt16((short)d.Id) : null, Types.SmallInt);
+                    return new(args.Length == 0 ? new SqlInt32(Session.CurrentDb.Id)
+                        : Session.Engine.Databases.TryGetValue(Arg(0), out var d) ? new SqlInt32(d.Id) : null, Types.Int);
                 case "DB_NAME": return Val.Of(args[0].IsNull ? null : Session.Engine.DatabaseById(ToInt(args[0]))?.Name, 128);
                 case "SCHEMA_ID": return new(Arg(0).ToLowerInvariant() switch { "" or "dbo" => new SqlInt32(1), "sys" => new SqlInt32(4), _ => null }, Types.Int);
                 case "SCHEMA_NAME": return Val.Of(args.Length == 0 || ToInt(args[0]) == 1 ? "dbo" : ToInt(args[0]) == 4 ? "sys" : null, 128);
