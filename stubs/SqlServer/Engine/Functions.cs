@@ -19,10 +19,9 @@ public sealed partial class Executor
     private Val? Builtin(string name, IList<ScalarExpression> ps, Scope scope, IRowSource? row)
     {
         Val A(int i) => Eval(ps[i], scope, row);
-        string S(int i) => Values.ToText(A(i));
         int I(int i) => ToInt(A(i));
         bool AnyNull(params Val[] vs) => vs.Any(v => v.IsNull);
-        Val Str(string? s, SqlType like) => new(s is null ? null : new SqlString(s), Types.IsString(like) ? like with { Length = like.Length < 0 ? -1 : Math.Max(like.Length, 1) } : Types.NVarChar(4000));
+        Val Str(string? s, SqlType like) => new(s is null ? null : (object)new SqlString(s), Types.IsString(like) ? like with { Length = like.Length < 0 ? -1 : Math.Max(like.Length, 1) } : Types.NVarChar(4000));
         var err = CaughtError;
         var now = DateTime.Now;
         switch (name)
