@@ -220,6 +220,25 @@ public class ModuleTests(ServerFixture server)
         Assert.Empty(o.Errors);
     }
 
+    [Theory]
+    [InlineData("INSERT dbo.R VALUES (2, N'b'), (1, N'dup');", 2627, false)]
+    [InlineData("UPDATE dbo.R SET id = 1;", 2627, false)]
+    [InlineData("INSERT dbo.R VALUES (3, N'c'), (4, NULL);", 515, false)]
+    [InlineData("UPDATE dbo.R SET name = NULL WHERE id = 5;", 515, false)]
+    [InlineData("INSERT dbo.Nope VALUES (1);", 208, true)]
+    [InlineData("SELECT nope FROM dbo.R;", 207, true)]
+    public async Task AFailingStatementLeavesNoPartialRowsAndTheTransactionOpen(string statement, int error, bool aborted)
+    {
+        var (c, it, _) = await Open("CREATE TABLE dbo.R (id int PRIMARY KEY, name nvarchar(10) NOT NULL); INSERT dbo.R VALUES (1, N'a'), (5, N'e');");
+        await using var _c = c;
+        var o = await it.RunBatchAsync("BEGIN TRAN;\n" + statement + "\nPRINT N'next';");
+        Assert.Equal([error], o.Errors);
+        Assert.Equal(aborted, o.Aborted);
+        Assert.Equal(aborted ? [] : ["next"], o.Messages);
+        var after = await c.RunAsync("SELECT @@TRANCOUNT AS tc, COUNT(*) AS n, SUM(id) AS ids, MIN(name) AS name FROM dbo.R;\nROLLBACK;");
+        Assert.Equal("1 | 2 | 6 | a", Assert.Single(after.UserResults).Render());
+    }
+
     [Fact]
     public async Task ATableVariableKeepsItsIdentityAcrossStatements()
     {
