@@ -240,6 +240,40 @@ public class ModuleTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task UnderXactAbortAnErrorRollsBackAndEndsTheBatch()
+    {
+        var (c, it, _) = await Open("CREATE TABLE dbo.R (id int PRIMARY KEY, name nvarchar(10) NOT NULL); INSERT dbo.R VALUES (1, N'a'), (5, N'e');");
+        await using var _c = c;
+        var o = await it.RunBatchAsync("SET XACT_ABORT ON;\nBEGIN TRAN;\nINSERT dbo.R VALUES (7, N'g');\nINSERT dbo.R VALUES (1, N'dup');\nPRINT N'next';");
+        Assert.Equal([2627], o.Errors);
+        Assert.True(o.Aborted);
+        Assert.Empty(o.Messages);
+        var after = await c.RunAsync("SELECT @@TRANCOUNT AS tc, COUNT(*) AS n, SUM(id) AS ids, MIN(name) AS name FROM dbo.R;");
+        Assert.Equal("0 | 2 | 6 | a", Assert.Single(after.UserResults).Render());
+    }
+
+    [Fact]
+    public async Task UnderXactAbortACatchSeesAnUncommittableTransaction()
+    {
+        var (c, it, _) = await Open("CREATE TABLE dbo.R (id int PRIMARY KEY);");
+        await using var _c = c;
+        var o = await it.RunBatchAsync("""
+            SET XACT_ABORT ON;
+            BEGIN TRY
+                BEGIN TRAN;
+                INSERT dbo.R VALUES (1), (1);
+            END TRY
+            BEGIN CATCH
+                SELECT XACT_STATE() AS xs, @@TRANCOUNT AS tc, ERROR_NUMBER() AS n;
+                ROLLBACK;
+            END CATCH
+            SELECT @@TRANCOUNT AS tc, COUNT(*) AS n FROM dbo.R;
+            """);
+        Assert.Equal(["-1 | 1 | 2627", "0 | 0"], o.Results.Select(r => r.Render()));
+        Assert.Empty(o.Errors);
+    }
+
+    [Fact]
     public async Task ATableVariableKeepsItsIdentityAcrossStatements()
     {
         var (c, it, _) = await Open();
