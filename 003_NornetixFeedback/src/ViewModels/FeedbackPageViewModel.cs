@@ -149,7 +149,7 @@ public sealed partial class FeedbackPageViewModel : ObservableObject
     partial void OnFilterChanged(Choice<IdeaFilter> value) => ApplyFilter();
 
     /// <summary>
-    /// Ideas still in Submitted are left out of the count, so the count stays at 9 when the board
+    /// Ideas still in Review are left out of the count, so the count stays at 9 when the board
     /// shows 10 ideas and one of them is still being reviewed.
     /// </summary>
     public int IdeaCount => _all.Count(i => i.Status != IdeaStatus.Review);
@@ -208,7 +208,7 @@ public sealed partial class FeedbackPageViewModel : ObservableObject
             IdeaFilter.Mine => shown.Where(i => i.Idea.Mine || i.VotedByMe),
             _ => shown
         };
-        // Submitted ideas always come first, then the ones that can still take a vote, then the
+        // Ideas in review always come first, then the ones that can still take a vote, then the
         // rest; the chosen sort only orders within each of these groups. Most votes breaks ties by
         // newest, so two ideas with 12 votes show the later one first.
         IOrderedEnumerable<IdeaViewModel> ordered = shown.OrderBy(i => i.Status == IdeaStatus.Review ? 0 : i.CanVote ? 1 : 2);
