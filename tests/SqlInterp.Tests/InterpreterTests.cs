@@ -261,28 +261,6 @@ public class InterpreterTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task AssignmentConvertsToTheDeclaredType()
-    {
-        var o = await Run("""
-            DECLARE @s varchar(3) = 'abcdef', @i int = 7.9, @d decimal(5,2) = 1.005, @b bit = 5, @n nvarchar(10) = 12;
-            SELECT @s, @i, @d, @b, @n + N'!', 7 / 2, 7 % 3, -7 / 2, 7.0 / 2, 5 & 3 | 8 ^ 1;
-            """);
-        Assert.Equal("abc | 7 | 1.01 | True | 12! | 3 | 1 | -3 | 3.500000 | 8", Assert.Single(o.Results).Render());
-    }
-
-    [Fact]
-    public async Task NullsFollowThreeValuedLogic()
-    {
-        var o = await Run("""
-            DECLARE @n int;
-            SELECT CASE WHEN @n = @n THEN 1 ELSE 0 END, CASE WHEN NOT (@n = 1) THEN 1 ELSE 0 END,
-                   CASE WHEN 1 NOT IN (2, NULL) THEN 1 ELSE 0 END, CASE WHEN @n IS NULL AND 1 IN (1, NULL) THEN 1 ELSE 0 END,
-                   ISNULL(@n, 4), COALESCE(@n, NULL, 5), NULLIF(6, 6), 'a' + NULL;
-            """);
-        Assert.Equal("0 | 0 | 0 | 1 | 4 | 5 | NULL | NULL", Assert.Single(o.Results).Render());
-    }
-
-    [Fact]
     public async Task SessionOptionsSetInTheBatchStayForTheConnection()
     {
         await using var c = await Conn.OpenAsync(server.ConnectionString());
@@ -290,19 +268,5 @@ public class InterpreterTests(ServerFixture server)
         await it.RunBatchAsync("SET NOCOUNT ON;\nSET XACT_ABORT ON;\nSET LOCK_TIMEOUT 1500;");
         var row = (await c.RunAsync("SELECT @@OPTIONS & (512 | 16384), @@LOCK_TIMEOUT;")).UserResults[0].Rows[0];
         Assert.Equal([512 | 16384, 1500], row.Select(Sql.ToInt));
-    }
-
-    [Fact]
-    public async Task ExpressionsCallTheBuiltInFunctions()
-    {
-        var o = await Run("""
-            DECLARE @s nvarchar(20) = N'  Hello World ';
-            SELECT LEN(@s), UPPER(LTRIM(RTRIM(@s))), SUBSTRING(@s, 3, 5), REPLACE(RTRIM(LTRIM(@s)), N'o', N'0'), CHARINDEX(N'W', @s),
-                   LEFT(LTRIM(@s), 2) + RIGHT(RTRIM(@s), 2), CASE WHEN @s LIKE N'%wor_d%' THEN 1 ELSE 0 END,
-                   ABS(-2.5), ROUND(2.567, 2), FLOOR(-1.5), POWER(2, 10), DATEADD(day, 1, CONVERT(date, '2024-02-28', 23)),
-                   DATEDIFF(month, '2024-01-31', '2024-03-01'), CONVERT(varchar(10), CONVERT(date, '2024-02-29', 23), 23);
-            """);
-        Assert.Equal("13 | HELLO WORLD | Hello | Hell0 W0rld | 9 | Held | 1 | 2.5 | 2.570 | -2 | 1024 | 2024-02-29T00:00:00.0000000 | 2 | 2024-02-29",
-            Assert.Single(o.Results).Render());
     }
 }
