@@ -13,7 +13,7 @@ public class CatalogTests
     private static bool On(object? v) => v is SqlBoolean b ? b.Value : Sql.ToInt(v) != 0;
 
     [Fact]
-    public async Task Reads_another_databases_tables_views_procedures_and_functions_then_goes_back()
+    public async Task ReadsAnotherDatabasesTablesViewsProceduresAndFunctionsThenGoesBack()
     {
         using var server = new StandIn(0, "Demo");
         server.Engine.AddDatabase("Shop");

@@ -17,7 +17,7 @@ public class ConnectionTests
 #pragma warning restore CS0618
     [InlineData(AuthenticationMode.EntraIntegrated, false, "", "", SqlAuthenticationMethod.ActiveDirectoryIntegrated)]
     [InlineData(AuthenticationMode.EntraDefault, false, "", "", SqlAuthenticationMethod.ActiveDirectoryDefault)]
-    public void The_connection_string_signs_in_as_the_mode_says(AuthenticationMode mode, bool integrated, string user,
+    public void TheConnectionStringSignsInAsTheModeSays(AuthenticationMode mode, bool integrated, string user,
         string password, SqlAuthenticationMethod? method)
     {
         var info = new ConnectionInfo
@@ -38,10 +38,10 @@ public class ConnectionTests
     [InlineData(" https://updates.example/feed ", true)]
     [InlineData("http://updates.example/feed", false)]
     [InlineData("updates.example/feed", false)]
-    public void Only_an_https_address_is_an_update_feed(string url, bool ok) => Assert.Equal(ok, VelopackUpdateService.IsFeedUrl(url));
+    public void OnlyAnHttpsAddressIsAnUpdateFeed(string url, bool ok) => Assert.Equal(ok, VelopackUpdateService.IsFeedUrl(url));
 
     [Fact]
-    public void Updates_are_not_offered_when_velopack_did_not_install_the_app()
+    public void UpdatesAreNotOfferedWhenVelopackDidNotInstallTheApp()
     {
         var service = new VelopackUpdateService(null, useBetaChannel: false);
 

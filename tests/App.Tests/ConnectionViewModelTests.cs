@@ -19,7 +19,7 @@ public sealed class ConnectionViewModelTests : IDisposable
     }, [], [], _ => { });
 
     [Fact]
-    public async Task Test_connection_reports_the_server_and_database()
+    public async Task TestConnectionReportsTheServerAndDatabase()
     {
         var vm = Dialog($"127.0.0.1,{_server.Port}", "Sales");
 
@@ -32,7 +32,7 @@ public sealed class ConnectionViewModelTests : IDisposable
     }
 
     [Fact]
-    public async Task The_database_list_puts_user_databases_first_and_keeps_the_typed_one()
+    public async Task TheDatabaseListPutsUserDatabasesFirstAndKeepsTheTypedOne()
     {
         var vm = Dialog($"127.0.0.1,{_server.Port}", "Archive");
 
@@ -44,7 +44,7 @@ public sealed class ConnectionViewModelTests : IDisposable
     }
 
     [Fact]
-    public async Task A_failed_connection_shows_the_error_instead_of_throwing()
+    public async Task AFailedConnectionShowsTheErrorInsteadOfThrowing()
     {
         int closedPort;
         using (var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0))

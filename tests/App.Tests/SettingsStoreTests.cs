@@ -26,7 +26,7 @@ public sealed class SettingsStoreTests : IDisposable
     };
 
     [Fact]
-    public void A_remembered_connection_comes_back_after_a_restart_with_its_password_that_the_file_does_not_show()
+    public void ARememberedConnectionComesBackAfterARestartWithItsPasswordThatTheFileDoesNotShow()
     {
         Assert.True(SettingsStore.IsOverridden);
         Assert.Equal(Path.GetFullPath(_folder), SettingsStore.Folder);
@@ -43,7 +43,7 @@ public sealed class SettingsStoreTests : IDisposable
     }
 
     [Fact]
-    public void Without_save_password_no_password_is_kept()
+    public void WithoutSavePasswordNoPasswordIsKept()
     {
         SettingsStore.Remember(new AppSettings(), Sql("db1", save: false));
 
@@ -53,7 +53,7 @@ public sealed class SettingsStoreTests : IDisposable
     }
 
     [Fact]
-    public void Remembering_again_replaces_the_saved_entry_and_puts_the_newest_first()
+    public void RememberingAgainReplacesTheSavedEntryAndPutsTheNewestFirst()
     {
         var settings = new AppSettings();
         SettingsStore.Remember(settings, Sql("db1"));
@@ -67,7 +67,7 @@ public sealed class SettingsStoreTests : IDisposable
     }
 
     [Fact]
-    public void Recent_servers_keep_the_newest_ten()
+    public void RecentServersKeepTheNewestTen()
     {
         var settings = new AppSettings();
         for (int i = 1; i <= 12; i++) SettingsStore.Remember(settings, Sql("server" + i));
@@ -79,7 +79,7 @@ public sealed class SettingsStoreTests : IDisposable
     }
 
     [Fact]
-    public void Forget_removes_the_saved_connection_and_the_last_one_when_it_is_the_same()
+    public void ForgetRemovesTheSavedConnectionAndTheLastOneWhenItIsTheSame()
     {
         var settings = new AppSettings();
         SettingsStore.Remember(settings, Sql("db1"));
@@ -97,7 +97,7 @@ public sealed class SettingsStoreTests : IDisposable
     }
 
     [Fact]
-    public void A_damaged_settings_file_or_protected_password_gives_defaults_instead_of_failing()
+    public void ADamagedSettingsFileOrProtectedPasswordGivesDefaultsInsteadOfFailing()
     {
         Directory.CreateDirectory(_folder);
         File.WriteAllText(Path.Combine(_folder, "settings.json"), "{ \"RecentServers\": [ broken");
