@@ -465,7 +465,7 @@ public sealed partial class Executor(Session session, IBatchSink sink, string so
 
     // ── Hooks into the relational part (one body each, in the relational files) ────
 
-    /// <summary>Every statement the core does not run itself (see /tmp/team/sqlserver-seams.md (c)).</summary>
+    /// <summary>Every statement the core does not run itself.</summary>
     internal partial void ExecOther(TSqlStatement s, Scope scope);
     /// <summary>Any query but a QuerySpecification without FROM.</summary>
     internal partial RowSet QueryOther(QueryExpression q, Scope scope, IRowSource? outer);
