@@ -29,7 +29,9 @@ public sealed class SettingsStoreTests : IDisposable
     public void ARememberedConnectionComesBackAfterARestartWithItsPasswordThatTheFileDoesNotShow()
     {
         Assert.True(SettingsStore.IsOverridden);
-        Assert.Equal(Path.GetFullPath(_folder), SettingsStore.Folder);
+        Assert.Equal(Path.GetFullPath(_folder), SettingsStore.SettingsFolder);
+        // The licence file's folder does not move with it.
+        Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RalteVia", "SqlDebugger"), SettingsStore.Folder);
 
         SettingsStore.Remember(new AppSettings(), Sql("db1"));
 

@@ -56,10 +56,10 @@ public static class CredentialProtector
     /// <summary>The per-user key (32 bytes); made on first use, readable by this user only.</summary>
     static byte[]? Key(bool create)
     {
-        var path = Path.Combine(SettingsStore.Folder, "credential.key");
+        var path = Path.Combine(SettingsStore.SettingsFolder, "credential.key");
         if (File.Exists(path) && File.ReadAllBytes(path) is { Length: 32 } existing) return existing;
         if (!create || OperatingSystem.IsWindows()) return null;
-        Directory.CreateDirectory(SettingsStore.Folder);
+        Directory.CreateDirectory(SettingsStore.SettingsFolder);
         var key = RandomNumberGenerator.GetBytes(32);
         using (var file = new FileStream(path, new FileStreamOptions
                { Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite }))

@@ -6,8 +6,9 @@ namespace SqlDebugger.App.Services;
 
 /// <summary>
 /// settings.json in a per-user folder. The environment variable SQLDEBUGGER_SETTINGS_DIR moves it
-/// elsewhere for a portable or test run; IsOverridden then says so, and such a run sends no start
-/// report and no feedback.
+/// (and credential.key, the key of its passwords) elsewhere for a portable or test run; IsOverridden
+/// then says so, and such a run sends no start report and no feedback. The licence file and the
+/// feedback state stay in the per-user Folder, so no setting gives a new trial.
 /// </summary>
 public static class SettingsStore
 {
@@ -22,11 +23,12 @@ public static class SettingsStore
 
     public static bool IsOverridden => Override is not null;
 
-    public static string Folder => Override is { } dir
-        ? Path.GetFullPath(dir)
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RalteVia", "SqlDebugger");
+    public static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RalteVia", "SqlDebugger");
 
-    static string FilePath => Path.Combine(Folder, "settings.json");
+    /// <summary>The folder of settings.json and credential.key: the override, else Folder.</summary>
+    public static string SettingsFolder => Override is { } dir ? Path.GetFullPath(dir) : Folder;
+
+    static string FilePath => Path.Combine(SettingsFolder, "settings.json");
 
     /// <summary>A missing or unreadable file gives the defaults.</summary>
     public static AppSettings Load()
@@ -43,7 +45,7 @@ public static class SettingsStore
     /// <summary>Written to a temporary file first, so a failed write never leaves half a file.</summary>
     public static void Save(AppSettings settings)
     {
-        Directory.CreateDirectory(Folder);
+        Directory.CreateDirectory(SettingsFolder);
         var temp = FilePath + ".tmp";
         File.WriteAllText(temp, JsonSerializer.Serialize(settings, Json));
         File.Move(temp, FilePath, overwrite: true);

@@ -49,7 +49,7 @@ public partial class SettingsViewModel : ObservableObject
         ? $"Last checked {at.ToLocalTime():g}"
         : "Not checked yet";
 
-    public string SettingsFolder => SettingsStore.Folder;
+    public string SettingsFolder => SettingsStore.SettingsFolder;
 
     public string Copyright =>
         typeof(SettingsViewModel).Assembly.GetCustomAttribute<AssemblyCopyrightAttribute>()?.Copyright ?? "";
@@ -85,8 +85,8 @@ public partial class SettingsViewModel : ObservableObject
         try
         {
             // Created first so Explorer opens an existing folder, even before the first save.
-            Directory.CreateDirectory(SettingsStore.Folder);
-            Process.Start(new ProcessStartInfo("explorer.exe", $"\"{SettingsStore.Folder}\"")
+            Directory.CreateDirectory(SettingsStore.SettingsFolder);
+            Process.Start(new ProcessStartInfo("explorer.exe", $"\"{SettingsStore.SettingsFolder}\"")
             {
                 UseShellExecute = true
             });
