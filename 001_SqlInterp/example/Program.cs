@@ -39,7 +39,14 @@ it.OnError = error =>
     return Task.FromResult(ErrorAction.AsSqlServer);
 };
 
-var output = await it.RunBatchAsync(File.ReadAllText(args[1]));
+RunOutput output;
+try { output = await it.RunBatchAsync(File.ReadAllText(args[1])); }
+catch (Exception e) when (e is InvalidOperationException or NotSupportedException)
+{
+    // The interpreter refuses a batch that does not parse or holds what it does not step (GOTO).
+    Console.Error.WriteLine(e.Message);
+    return 1;
+}
 foreach (var rs in output.Results) Console.WriteLine($"result ({string.Join(", ", rs.Columns)}): {rs.Render()}");
 foreach (var m in output.Messages) Console.WriteLine("message: " + m);
 foreach (var n in output.Errors) Console.WriteLine("error: " + n);
