@@ -121,13 +121,25 @@ internal sealed class TdsConnection(TcpClient client, SqlEngine engine, Func<int
         return ms.ToArray();
     }
 
-    /// <summary>LOGIN7: any user and password; the database from the login record, else the engine's default.</summary>
+    /// <summary>LOGIN7: any user and password; the database from the login record, else the engine's
+    /// default. A database that does not exist refuses the login, as SQL Server does (4060, 18456).</summary>
     private void Login(byte[] login)
     {
         int requested = BitConverter.ToInt32(login, 8);
         if (requested is >= 512 and <= 32767) _packetSize = requested;
         int dbOffset = BitConverter.ToUInt16(login, 68), dbLength = BitConverter.ToUInt16(login, 70);
         if (dbLength > 0) _loginDatabase = Encoding.Unicode.GetString(login, dbOffset, dbLength * 2);
+        bool exists;
+        lock (engine.Lock) exists = engine.Databases.ContainsKey(_loginDatabase);
+        if (!exists)
+        {
+            int userOffset = BitConverter.ToUInt16(login, 40), userLength = BitConverter.ToUInt16(login, 42);
+            var refused = new TokenSink(false);
+            refused.Message(4060, 1, 11, $"Cannot open database \"{_loginDatabase}\" requested by the login. The login failed.", "", 1);
+            refused.Message(18456, 1, 14, $"Login failed for user '{Encoding.Unicode.GetString(login, userOffset, userLength * 2)}'.", "", 1);
+            Send(refused.Finish());
+            return;
+        }
         _spid = nextSpid();
         _session = new Session(engine, _spid, _loginDatabase);
 
