@@ -90,7 +90,7 @@ public sealed partial class Executor
                     var sum = values.Skip(1).Aggregate(Types.IsInteger(values[0].Type) && values[0].Type.Name != "bigint" ? Values.Convert(values[0], Types.Int) : values[0],
                         (s, a) => x.Arithmetic(BinaryExpressionType.Add, s, a));
                     // SUM and AVG of a decimal are decimal(38, s).
-                    if (sum.Type.Name == "numeric") sum = Values.Convert(sum, Types.Numeric(38, sum.Type.Scale));
+                    if (sum.Type.Name is "numeric" or "decimal") sum = Values.Convert(sum, Types.Numeric(38, sum.Type.Scale));
                     v = name == "SUM" ? sum : Values.Convert(x.Arithmetic(BinaryExpressionType.Divide, sum, Val.Of(values.Count)), name == "AVG" && sum.Type.Name == "numeric" ? Types.Numeric(38, Math.Max((int)sum.Type.Scale, 6)) : sum.Type);
                     break;
             }
@@ -378,7 +378,7 @@ public sealed partial class Executor
             return t;
         }).ToArray();
         var data = rows.Select(r => r.Select((v, i) => v.IsNull ? null
-            : v.Type.Name == types[i].Name && (v.Type.Name != "numeric" || (v.Type.Precision, v.Type.Scale) == (types[i].Precision, types[i].Scale)) ? v.Data
+            : v.Type.Name == types[i].Name && (v.Type.Name is not ("numeric" or "decimal") || (v.Type.Precision, v.Type.Scale) == (types[i].Precision, types[i].Scale)) ? v.Data
             : Values.Convert(v, types[i], ConvertKind.Explicit).Data).ToArray()).ToList();
         return new RowSet(names.Select((n, i) => new ResultColumn(n, types[i])).ToList(), data);
     }
