@@ -7,6 +7,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace LicenseServiceStandIn;
@@ -44,6 +45,9 @@ public sealed class LicenseServer : IAsyncDisposable
         server.Port = new Uri(server._app.Urls.First()).Port;
         return server;
     }
+
+    /// <summary>Completes when Ctrl+C or SIGTERM stops the server.</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
 
     private async Task<IResult> ValidateAsync(HttpRequest request)
     {

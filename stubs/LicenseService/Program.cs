@@ -5,10 +5,4 @@ using LicenseServiceStandIn;
 int port = args.Length > 0 ? int.Parse(args[0]) : 5080;
 await using var server = await LicenseServer.StartAsync(port, Console.WriteLine);
 Console.WriteLine($"License service stand-in on {server.Url}; it refuses every key. Set LicenseServiceUrl to {server.Url}. Ctrl+C stops it.");
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) =>
-{
-    e.Cancel = true;
-    stop.TrySetResult();
-};
-await stop.Task;
+await server.WaitForShutdownAsync();
