@@ -30,6 +30,8 @@ public class ConnectionTests
         Assert.Equal((integrated, user, password), (b.IntegratedSecurity, b.UserID, b.Password));
         Assert.Equal(method ?? SqlAuthenticationMethod.NotSpecified, b.Authentication);
         Assert.Equal(("srv", "Sales", 15, false), (b.DataSource, b.InitialCatalog, b.ConnectTimeout, b.Pooling));
+        // A new connection checks the server's certificate; trusting it is the user's choice.
+        Assert.False(b.TrustServerCertificate);
         Assert.Equal("", new SqlConnectionStringBuilder(info.BuildConnectionString(includeDatabase: false)).InitialCatalog);
     }
 

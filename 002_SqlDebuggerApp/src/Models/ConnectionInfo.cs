@@ -24,7 +24,7 @@ public sealed class ConnectionInfo
     public string? Password { get; set; }
 
     public bool Encrypt { get; set; } = true;
-    public bool TrustServerCertificate { get; set; } = true;
+    public bool TrustServerCertificate { get; set; }
     public int ConnectTimeout { get; set; } = 15;
 
     /// <summary>
@@ -135,7 +135,7 @@ public sealed class SavedConnection
     public string? ProtectedPassword { get; set; }
 
     public bool Encrypt { get; set; } = true;
-    public bool TrustServerCertificate { get; set; } = true;
+    public bool TrustServerCertificate { get; set; }
     public int ConnectTimeout { get; set; } = 15;
     public DateTime LastUsed { get; set; }
 
