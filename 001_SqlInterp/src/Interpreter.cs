@@ -674,7 +674,12 @@ public sealed class Interpreter
             string cond = RewriteRange(f, rw, stmt.Predicate, StartOf(stmt.Predicate).Offset, stmt.Predicate.StartOffset + stmt.Predicate.FragmentLength, text);
             var plan = BuildBatch(f, "SET @__cond = CASE WHEN " + cond + " THEN 1 ELSE 0 END;", rw, [("@__cond", "bit")], false, true);
             await EnsureDatabase(f);
-            var value = (await _c.RunAsync(plan.Sql)).Readback?["@__cond"].Item1;
+            var o = await _c.RunAsync(plan.Sql);
+            // A batch aborted before its tail never restored XACT_ABORT, so it is turned back on
+            // when the session had it.
+            if (o.Readback is null && (_options & 0x4000) != 0)
+                await _c.RunAsync("SET XACT_ABORT ON;");
+            var value = o.Readback?["@__cond"].Item1;
             return value is SqlBoolean b && b.Value;
         }
         catch (InvalidOperationException e)

@@ -55,6 +55,11 @@ public class InterpreterTests(ServerFixture server)
             it.OnStop = s => { stops.Add((s.Line, s.Reason, Sql.Format(s.Var("@i")))); return Task.FromResult(StepMode.Run); };
         });
         Assert.Equal([(3, "breakpoint", (object)"2"), (4, "breakpoint", "5")], stops);
+
+        // A condition that ends its own batch leaves the session's XACT_ABORT on.
+        var o = await Run("SET XACT_ABORT ON;\nPRINT 1;\nSELECT @@OPTIONS & 16384 AS xa;",
+            it => it.Breakpoints.Add(new Breakpoint("", 2, "CAST(N'x' AS int) = 1")));
+        Assert.Equal("16384", Assert.Single(o.Results).Render());
     }
 
     [Fact]
