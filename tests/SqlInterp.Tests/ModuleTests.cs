@@ -148,10 +148,13 @@ public class ModuleTests(ServerFixture server)
     {
         var (c, it, _) = await Open(
             "CREATE TABLE dbo.Nums (n int); INSERT dbo.Nums VALUES (3), (1), (2);",
-            "CREATE FUNCTION dbo.Sq(@x int) RETURNS int AS BEGIN IF @x > 2 RETURN @x * @x; RETURN @x + 10; END");
+            "CREATE FUNCTION dbo.Sq(@x int) RETURNS int AS BEGIN IF @x > 2 RETURN @x * @x; RETURN @x + 10; END",
+            "CREATE FUNCTION dbo.Ten() RETURNS int AS BEGIN RETURN 10; END");
         await using var _c = c;
         var rows = await it.StepIntoFunctionPerRowAsync("SELECT n, dbo.Sq(n) AS s FROM dbo.Nums ORDER BY n;");
         Assert.Equal([new("1", "11", "11"), new("2", "12", "12"), new Interpreter.FunctionRow("3", "9", "9")], rows);
+        // A function without parameters has no argument columns.
+        Assert.Equal([new Interpreter.FunctionRow("", "10", "10")], await it.StepIntoFunctionPerRowAsync("SELECT dbo.Ten() AS t;"));
     }
 
     [Fact]
