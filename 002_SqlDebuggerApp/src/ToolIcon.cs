@@ -43,10 +43,11 @@ public sealed class ToolIcon : ImageIcon
                 foreach (var child in g.Children) map.Children.Add(GreyDrawing(child));
                 return map;
             case GeometryDrawing gd:
-                // Only colour changes; thickness, joins and caps are copied.
+                // Only colour changes; thickness, joins, caps and dashes are copied.
                 var pen = gd.Pen is null ? null : new Pen(GreyBrush(gd.Pen.Brush), gd.Pen.Thickness)
                 {
                     LineJoin = gd.Pen.LineJoin, StartLineCap = gd.Pen.StartLineCap, EndLineCap = gd.Pen.EndLineCap,
+                    DashStyle = gd.Pen.DashStyle, DashCap = gd.Pen.DashCap, MiterLimit = gd.Pen.MiterLimit,
                 };
                 return new GeometryDrawing(GreyBrush(gd.Brush), pen, gd.Geometry);
             default:
