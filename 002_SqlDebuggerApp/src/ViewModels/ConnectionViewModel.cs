@@ -60,7 +60,8 @@ public partial class ConnectionViewModel : ObservableObject
     [NotifyCanExecuteChangedFor(nameof(RemoveSavedCommand))]
     private SavedConnection? _selectedSaved;
 
-    // A profile filling the form must not be mistaken for the user editing it.
+    // A profile filling the form, or the database list being reloaded, must not be mistaken for
+    // the user editing it.
     private bool _applyingSaved;
 
     public bool HasSelectedSaved => SelectedSaved != null;
@@ -203,13 +204,17 @@ public partial class ConnectionViewModel : ObservableObject
             // captured first and written back afterwards. A name the server didn't return, e.g.
             // one that is offline, is kept at the top of the list.
             var current = Database;
+            _applyingSaved = true;
             Databases.Clear();
+            _applyingSaved = false;
             while (await reader.ReadAsync())
                 Databases.Add(reader.GetString(0));
 
             if (!string.IsNullOrEmpty(current) && !Databases.Contains(current))
                 Databases.Insert(0, current);
+            _applyingSaved = true;
             Database = current;
+            _applyingSaved = false;
 
             TestSucceeded = true;
             TestResult = $"{Databases.Count} database(s) loaded.";
