@@ -181,6 +181,8 @@ public partial class UpdateBannerViewModel : ObservableObject
         {
             Show(UpdateState.Available, InfoBarSeverity.Informational,
                 $"RalteVia T-SQL Debugger {_update.Version} is available", "The download was cancelled.");
+            // Later cancels the download and closes the banner, which stays closed.
+            IsOpen = !_downloadCts.IsCancellationRequested;
         }
         catch (Exception ex)
         {
