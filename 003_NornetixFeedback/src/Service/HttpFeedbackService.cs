@@ -129,12 +129,16 @@ public sealed class HttpFeedbackService : IFeedbackService, IDisposable
             if (!response.IsSuccessStatusCode)
             {
                 string? message = null;
-                // The error body is optional and may not be JSON; any failure reading it falls
-                // back to the status-code message.
+                // The error body is optional and may not be JSON; any failure reading it, except
+                // the caller's cancel, falls back to the status-code message.
                 try
                 {
                     var body = await response.Content.ReadFromJsonAsync<ErrorBody>(Json, ct).ConfigureAwait(false);
                     message = body?.Message;
+                }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                {
+                    throw;
                 }
                 catch (Exception)
                 {

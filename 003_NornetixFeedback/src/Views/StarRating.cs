@@ -187,12 +187,12 @@ public sealed partial class StarRating : StackPanel
         }
     }
 
-    protected override void OnMouseDown(MouseButtonEventArgs e)
+    protected override void OnPreviewMouseDown(MouseButtonEventArgs e)
     {
         // Stars are not focusable themselves, so a click focuses the panel to let arrow keys work
-        // next.
+        // next; on the way down, because the star button handles the mouse-down itself.
         if (!IsReadOnly) Focus();
-        base.OnMouseDown(e);
+        base.OnPreviewMouseDown(e);
     }
 
     private static ControlTemplate MakePlainTemplate()
