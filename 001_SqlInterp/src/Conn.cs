@@ -44,7 +44,7 @@ public sealed class Conn : IAsyncDisposable
             using var cmd = new SqlCommand(sql, Connection) { CommandTimeout = 0 };
             cmd.StatementCompleted += (_, e) => { lock (_msgs) _notes.Add(e.RecordCount == 1 ? "(1 row affected)" : $"({e.RecordCount} rows affected)"); };
             await using var r = await cmd.ExecuteReaderAsync();
-            bool result2 = false;
+            bool readbackSeen = false;
             do
             {
                 // Results with no columns carry no rows; skipping them keeps cols[0] valid below.
@@ -52,7 +52,7 @@ public sealed class Conn : IAsyncDisposable
                 string[] cols = Enumerable.Range(0, r.FieldCount).Select(r.GetName).ToArray();
                 string[] types = Enumerable.Range(0, r.FieldCount).Select(i => r.GetDataTypeName(i).ToLowerInvariant()).ToArray();
                 // readback: first result whose first column is named __dbg__
-                if (!result2 && cols[0] == "__dbg__")
+                if (!readbackSeen && cols[0] == "__dbg__")
                     lock (_msgs) outcome.UserNotes = _notes.Count;
                 var rows = new List<object?[]>();
                 while (await r.ReadAsync())
@@ -68,15 +68,15 @@ public sealed class Conn : IAsyncDisposable
                     rows.Add(row);
                 }
                 var rs = new ResultSet(cols, types, rows);
-                if (!result2 && cols[0] == "__dbg__")
+                if (!readbackSeen && cols[0] == "__dbg__")
                 {
-                    result2 = true;
+                    readbackSeen = true;
                     outcome.Readback = new(StringComparer.OrdinalIgnoreCase);
                     // Assumes the readback result has at least one row; an empty one throws here.
                     // Every column after the readback row goes to Tables, not UserResults.
                     for (int i = 0; i < cols.Length; i++) outcome.Readback[cols[i]] = (rows[0][i], types[i]);
                 }
-                else if (result2)
+                else if (readbackSeen)
                     outcome.Tables.Add(rs);
                 else
                     outcome.UserResults.Add(rs);
