@@ -29,7 +29,7 @@ public sealed class TableVariable
     /// Columns and each row array.
     /// </summary>
     public int IdentityIndex { get; init; } = -1;
-    public (int Start, int Stop) IdentitySpan { get; init; }
+    public (int Start, int Length) IdentitySpan { get; init; }
     public decimal Seed { get; init; } = 1;
     public decimal Increment { get; init; } = 1;
     /// <summary>

@@ -189,7 +189,7 @@ public sealed class Interpreter
                 var literals = call.Parameters.Select((_, i) => Sql.Literal(row[i], rows.Types[i])).ToList();
                 var bound = await BindArgs(root, module, literals.ToList(), null, 0);
                 var done = await RunNested(root, module, bound);
-                result.Add(new FunctionRow(string.Join(", ", literals), Sql.Format(row[^1]), Sql.Format(done.FunctionResult.Item1)));
+                result.Add(new FunctionRow(string.Join(", ", literals), Sql.Format(row[^1]), Sql.Format(done.FunctionResult.Value)));
             }
         }
         finally
@@ -404,7 +404,7 @@ public sealed class Interpreter
         {
             var f = _stack[^1];
             // Handlers popped by control transfer rather than by falling out of the block.
-            while (f.Catch.Count > 0 && !f.Catch.Peek().Item1.InCatch(f.Pc)) f.Catch.Pop();
+            while (f.Catch.Count > 0 && !f.Catch.Peek().Region.InCatch(f.Pc)) f.Catch.Pop();
             try
             {
                 // Running off the end of a called module returns to its caller; the bottom frame
@@ -437,7 +437,7 @@ public sealed class Interpreter
                 if (!await Stop(f, r.Statement))
                 {
                     if (f.Module?.IsFunction == true) f.FunctionResult = await Eval(f, r.Statement.Expression, f.Module.ReturnType);
-                    else if (r.Statement.Expression is not null) f.ReturnValue = Sql.ToInt((await Eval(f, r.Statement.Expression, "int")).Item1);
+                    else if (r.Statement.Expression is not null) f.ReturnValue = Sql.ToInt((await Eval(f, r.Statement.Expression, "int")).Value);
                     // RETURN sets the counter past the end, so the frame finishes at the next loop
                     // turn.
                     f.Pc = f.Code.Ins.Count;
@@ -539,10 +539,10 @@ public sealed class Interpreter
         var o = await RunCore(f, "SET @__cond = CASE WHEN " + cond + " THEN 1 ELSE 0 END;", rw, StartOf(p).Line, [("@__cond", "bit")], true);
         f.RowCount = 0;
         f.Error = 0;
-        return o.Readback["@__cond"].Item1 is SqlBoolean b && b.Value;
+        return o.Readback["@__cond"].Value is SqlBoolean b && b.Value;
     }
 
-    private async Task<(object, string)> Eval(Frame f, ScalarExpression e, string type)
+    private async Task<(object Value, string Type)> Eval(Frame f, ScalarExpression e, string type)
     {
         var rw = new Rewrite();
         string value = RewriteText(f, rw, e);
@@ -679,7 +679,7 @@ public sealed class Interpreter
             // when the session had it.
             if (o.Readback is null && (_options & 0x4000) != 0)
                 await _c.RunAsync("SET XACT_ABORT ON;");
-            var value = o.Readback?["@__cond"].Item1;
+            var value = o.Readback?["@__cond"].Value;
             return value is SqlBoolean b && b.Value;
         }
         catch (InvalidOperationException e)
@@ -763,13 +763,13 @@ public sealed class Interpreter
         return m.Params.Select((_, i) => o.Readback[$"@__p{i}"]).ToList();
     }
 
-    private async Task<Frame> PushFrame(Frame caller, Module m, List<(object, string)> args, CallSite site)
+    private async Task<Frame> PushFrame(Frame caller, Module m, List<(object Value, string Type)> args, CallSite site)
     {
         var f = NewFrame(caller, m, m.Source, caller.Depth + 1);
         f.Code = m.Code;
         f.CallSite = site;
         for (int i = 0; i < m.Params.Count; i++)
-            f.Vars[m.Params[i].Name] = new Variable(m.Params[i].Name, m.Params[i].Type) { Value = args[i].Item1, ValueType = args[i].Item2 };
+            f.Vars[m.Params[i].Name] = new Variable(m.Params[i].Name, m.Params[i].Type) { Value = args[i].Value, ValueType = args[i].Type };
         Prescan(f, m.Body.StatementList.Statements);
         // The called module starts with the caller's @@ROWCOUNT.
         f.RowCount = caller.RowCount;
@@ -928,12 +928,12 @@ public sealed class Interpreter
             f.Pc = f.Code == st.Code ? st.Pc : Code.Map(st.Code, st.Source, st.Pc, f.Code, f.Source);
             foreach (var (name, v) in f.Vars)
             {
-                if (st.Vars.TryGetValue(name, out var saved)) { v.Value = saved.Item1; v.ValueType = saved.Item2; }
+                if (st.Vars.TryGetValue(name, out var saved)) { v.Value = saved.Value; v.ValueType = saved.Type; }
                 else { v.Value = null; v.ValueType = ""; }
             }
             foreach (var (name, t) in f.Tables)
             {
-                if (st.Tables.TryGetValue(name, out var saved)) { t.Rows = saved.Item1.ToList(); t.Types = saved.Item2; t.LastIdentity = saved.Item3; }
+                if (st.Tables.TryGetValue(name, out var saved)) { t.Rows = saved.Rows.ToList(); t.Types = saved.Types; t.LastIdentity = saved.LastIdentity; }
                 else { t.Rows = []; t.Types = []; t.LastIdentity = null; }
             }
             f.TempMap.Clear();
@@ -1074,10 +1074,10 @@ public sealed class Interpreter
         var changes = ApplyReadback(f, plan, o, track);
         // __en is set only by the CATCH wrapper, so a caught error is turned back into an
         // interpreted SqlRunError, which Unwind then routes to the interpreted CATCH block.
-        if (!(rb["__ok"].Item1 is SqlBoolean ok && ok.Value) && rb["__en"].Item1 is SqlInt32 number)
+        if (!(rb["__ok"].Value is SqlBoolean ok && ok.Value) && rb["__en"].Value is SqlInt32 number)
         {
-            string procedure = rb["__ep"].Item1 is SqlString p ? p.Value : null;
-            int line = Sql.ToInt(rb["__el"].Item1);
+            string procedure = rb["__ep"].Value is SqlString p ? p.Value : null;
+            int line = Sql.ToInt(rb["__el"].Value);
             // A null ERROR_PROCEDURE means the error was raised in the rewritten statement itself,
             // so the line is mapped back into the module's own text and the module's name is used.
             if (procedure is null)
@@ -1085,7 +1085,7 @@ public sealed class Interpreter
                 procedure = f.Module?.ErrorName;
                 line = coreLine + (line - plan.UserLine);
             }
-            throw new SqlRunError(number.Value, ((SqlString)rb["__em"].Item1).Value, Sql.ToInt(rb["__es"].Item1), Sql.ToInt(rb["__est"].Item1), line, procedure);
+            throw new SqlRunError(number.Value, ((SqlString)rb["__em"].Value).Value, Sql.ToInt(rb["__es"].Value), Sql.ToInt(rb["__est"].Value), line, procedure);
         }
         if (stmt is not null)
             await CheckWatches(f, changes);
@@ -1100,7 +1100,7 @@ public sealed class Interpreter
         // batch left, so lost means an open transaction was rolled back by the error.
         int before = _tranCount;
         int after = o.Readback is not null
-            ? Sql.ToInt(o.Readback["__tc"].Item1)
+            ? Sql.ToInt(o.Readback["__tc"].Value)
             : Sql.ToInt(await _c.ScalarAsync("SELECT @@TRANCOUNT;"));
         // A batch aborted before its tail never restored XACT_ABORT, so it is turned back on here
         // when the session had it.
@@ -1195,26 +1195,26 @@ public sealed class Interpreter
             Absorb(t, o.Tables[i]);
             if (before != Render(t)) changes.Add((t.Name, $"{count} rows", $"{t.Rows.Count} rows"));
         }
-        _tranCount = Sql.ToInt(rb["__tc"].Item1);
-        _options = Sql.ToInt(rb["__opt"].Item1);
-        _currentDb = ((SqlString)rb["__db"].Item1).Value;
+        _tranCount = Sql.ToInt(rb["__tc"].Value);
+        _options = Sql.ToInt(rb["__opt"].Value);
+        _currentDb = ((SqlString)rb["__db"].Value).Value;
         // Only the root frame follows a USE made by its statements; modules keep running in their
         // own database.
         if (f.Module is null)
             _batchDb = _currentDb;
         // A non-null __dt means the CATCH wrapper rolled back a doomed transaction, and its count
         // is kept for @@TRANCOUNT and XACT_STATE() substitution.
-        if (rb["__dt"].Item1 is { } doomed)
+        if (rb["__dt"].Value is { } doomed)
             _doomedTranCount = Sql.ToInt(doomed);
-        if (track && rb["__ok"].Item1 is SqlBoolean ok && ok.Value)
+        if (track && rb["__ok"].Value is SqlBoolean ok && ok.Value)
         {
-            f.RowCount = Sql.ToLong(rb["__rc"].Item1);
-            f.Error = Sql.ToInt(rb["__err"].Item1);
+            f.RowCount = Sql.ToLong(rb["__rc"].Value);
+            f.Error = Sql.ToInt(rb["__err"].Value);
             // SqlDecimal.ToString of a numeric(38,0) yields the digits only, so it compares equal
             // to Sentinel exactly when no identity was produced.
-            if (rb["__si"].Item1 is SqlDecimal si && si.ToString() != Sentinel)
+            if (rb["__si"].Value is SqlDecimal si && si.ToString() != Sentinel)
                 f.ScopeIdentity = si;
-            if (rb["__ii"].Item1 is SqlDecimal ii && ii.ToString() != Sentinel)
+            if (rb["__ii"].Value is SqlDecimal ii && ii.ToString() != Sentinel)
                 _identity = ii;
         }
         // The rewind snapshot only lives while a transaction is open or doomed; RunQueryAsync
@@ -1244,8 +1244,8 @@ public sealed class Interpreter
         // LastIdentity 7 with increment 1 gives seed 8, so the next insert gets 8 as it would on
         // the server.
         decimal seed = rows.Count > 0 ? Id(rows[0]) : t.LastIdentity is { } last ? last + t.Increment : t.Seed;
-        string declaration = t.Declaration.Remove(t.IdentitySpan.Item1, t.IdentitySpan.Item2)
-            .Insert(t.IdentitySpan.Item1, string.Create(Inv, $"IDENTITY({seed}, {t.Increment})"));
+        string declaration = t.Declaration.Remove(t.IdentitySpan.Start, t.IdentitySpan.Length)
+            .Insert(t.IdentitySpan.Start, string.Create(Inv, $"IDENTITY({seed}, {t.Increment})"));
         sb.Append($"DECLARE {declaration};\n");
         string column = Bracket(t.Columns[t.IdentityIndex].Name);
         decimal next = seed;
@@ -1451,7 +1451,7 @@ public sealed class Interpreter
         // Error functions also work in a module called from a CATCH block, so the chain of parent
         // frames is searched.
         for (var a = f; a is not null; a = a.Parent)
-            if (a.Catch.Count > 0) return a.Catch.Peek().Item2;
+            if (a.Catch.Count > 0) return a.Catch.Peek().Pending;
         return null;
     }
 
@@ -1734,8 +1734,8 @@ public sealed class Interpreter
         Code Code,
         string Source,
         int Pc,
-        Dictionary<string, (object, string)> Vars,
-        Dictionary<string, (List<object[]>, string[], decimal?)> Tables,
+        Dictionary<string, (object Value, string Type)> Vars,
+        Dictionary<string, (List<object[]> Rows, string[] Types, decimal? LastIdentity)> Tables,
         Dictionary<string, string> TempMap,
         Dictionary<string, string> CursorMap,
         List<string> CreatedTemps,
