@@ -69,14 +69,14 @@ public sealed class Code {
                     }
                 case BreakStatement brk: { var j = new JumpIns(brk); c.Ins.Add(j); loops.Peek().Breaks.Add(j); break; }
                 case ContinueStatement cont: c.Ins.Add(new JumpIns(cont) { Target = loops.Peek().Start }); break;
-                case TryCatchStatement _: {
+                case TryCatchStatement tryCatch: {
                         var r = new TryRegion(); c.Regions.Add(r);
                         c.Ins.Add(new EnterTry()); r.TryStart = c.Ins.Count;
-                        foreach (var x in ((TryCatchStatement)s).TryStatements?.Statements ?? []) Emit(x);
+                        foreach (var x in tryCatch.TryStatements?.Statements ?? []) Emit(x);
                         // TryEnd is this jump's index, which is outside InTry, and it skips the
                         // CATCH block. With an empty TRY, TryStart equals TryEnd.
                         var j = new JumpIns(null); r.TryEnd = c.Ins.Count; c.Ins.Add(j); r.CatchStart = c.Ins.Count;
-                        foreach (var x in ((TryCatchStatement)s).CatchStatements?.Statements ?? []) Emit(x);
+                        foreach (var x in tryCatch.CatchStatements?.Statements ?? []) Emit(x);
                         r.CatchEnd = j.Target = c.Ins.Count; break;
                     }
                 case ReturnStatement rs: c.Ins.Add(new RetIns(rs)); break;
