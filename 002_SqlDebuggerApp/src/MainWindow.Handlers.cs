@@ -14,7 +14,6 @@ using ICSharpCode.AvalonEdit;
 using Wpf.Ui.Controls;
 using DataGrid = System.Windows.Controls.DataGrid;
 using DataGridCell = System.Windows.Controls.DataGridCell;
-using Vk = System.Windows.Input.Key;
 using MenuItem = System.Windows.Controls.MenuItem;
 using TextBox = Wpf.Ui.Controls.TextBox;
 

@@ -13,12 +13,6 @@ using Wpf.Ui.Controls;
 using SqlInterp;
 namespace SqlDebugger.App;
 
-using MBox = System.Windows.MessageBox;
-using MBoxBtn = System.Windows.MessageBoxButton;
-using MBoxImg = System.Windows.MessageBoxImage;
-using MBoxRes = System.Windows.MessageBoxResult;
-using WinRect = System.Windows.Rect;
-
 public partial class MainWindow
 {
     /// <summary>
