@@ -373,9 +373,9 @@ public partial class MainWindow : FluentWindow
         StatusText.Text = text;
         // The first prefix that matches picks the colours; when none matches, the tuple is default
         // and both colour entries are null, so the neutral defaults apply.
-        var colours = StatusColours.FirstOrDefault(c => text.StartsWith(c.Item1, StringComparison.Ordinal));
-        StatusBar.Background = (Brush)new BrushConverter().ConvertFromString(colours.Item2 ?? "#F3F3F3")!;
-        StatusText.Foreground = (Brush)new BrushConverter().ConvertFromString(colours.Item3 ?? "#303030")!;
+        var colours = StatusColours.FirstOrDefault(c => text.StartsWith(c.Word, StringComparison.Ordinal));
+        StatusBar.Background = (Brush)new BrushConverter().ConvertFromString(colours.Back ?? "#F3F3F3")!;
+        StatusText.Foreground = (Brush)new BrushConverter().ConvertFromString(colours.Fore ?? "#303030")!;
     }
 
     /// Appends a line to the output and shows it.

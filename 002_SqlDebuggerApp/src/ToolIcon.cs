@@ -39,9 +39,9 @@ public sealed class ToolIcon : ImageIcon
             case DrawingGroup g:
                 // Groups are rebuilt child by child, keeping transform, clip and opacity so the
                 // shape is unchanged.
-                var map = new DrawingGroup { Transform = g.Transform, ClipGeometry = g.ClipGeometry, Opacity = g.Opacity };
-                foreach (var child in g.Children) map.Children.Add(GreyDrawing(child));
-                return map;
+                var copy = new DrawingGroup { Transform = g.Transform, ClipGeometry = g.ClipGeometry, Opacity = g.Opacity };
+                foreach (var child in g.Children) copy.Children.Add(GreyDrawing(child));
+                return copy;
             case GeometryDrawing gd:
                 // Only colour changes; thickness, joins, caps and dashes are copied.
                 var pen = gd.Pen is null ? null : new Pen(GreyBrush(gd.Pen.Brush), gd.Pen.Thickness)
