@@ -24,7 +24,7 @@ public sealed class AppSettings
     public DateTime? LastUpdateCheck { get; set; }
     public string? SkippedVersion { get; set; }
     /// <summary>
-    /// This value is not read in the code here.
+    /// The speed box's pause after each statement of a run, in milliseconds; 0 runs at full speed.
     /// </summary>
     public int RunDelayMs { get; set; }
 }

@@ -74,7 +74,7 @@ public sealed class ConnectionInfo
         var builder = new SqlConnectionStringBuilder
         {
             DataSource = Server.Trim(),
-            Encrypt = (SqlConnectionEncryptOption)Encrypt,
+            Encrypt = Encrypt,
             TrustServerCertificate = TrustServerCertificate,
             ConnectTimeout = ConnectTimeout <= 0 ? 15 : ConnectTimeout,
             ApplicationName = "RalteVia Debugger",
