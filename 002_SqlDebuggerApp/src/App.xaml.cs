@@ -1,39 +1,51 @@
+using System.Globalization;
+using System.IO;
+using System.Windows;
+using System.Windows.Data;
+using System.Windows.Media;
+using SqlDebugger.App.Licensing;
+using SqlDebugger.App.Models;
+using SqlDebugger.App.Services;
+using SqlDebugger.App.ViewModels;
+using SqlDebugger.App.Views;
+using InfoBarSeverity = Wpf.Ui.Controls.InfoBarSeverity;
+
 namespace SqlDebugger.App
 {
-    public partial class App : global::System.Windows.Application
+    public partial class App : Application
     {
-        /// <summary>Свойство <c>FirstRun</c>: true, если пробный период был запущен при этом старте.</summary>
+        /// <summary>True when the trial was started by this start.</summary>
         public static bool FirstRun { get; private set; }
 
-        /// <summary>Свойство <c>Settings</c>: настройки приложения.</summary>
-        public static global::SqlDebugger.App.Models.AppSettings Settings { get; private set; } = new global::SqlDebugger.App.Models.AppSettings();
+        /// <summary>The application's settings.</summary>
+        public static AppSettings Settings { get; private set; } = new AppSettings();
         private static bool _betaChannelAtStart;
 
-        /// <summary>Свойство <c>License</c>: модель представления лицензии.</summary>
-        public static global::SqlDebugger.App.ViewModels.LicenseViewModel License { get; private set; } = null;
+        /// <summary>The view model of the licence.</summary>
+        public static LicenseViewModel License { get; private set; } = null;
 
-        /// <summary>Свойство <c>Update</c>: модель полосы обновления.</summary>
-        public static global::SqlDebugger.App.ViewModels.UpdateBannerViewModel Update { get; private set; } = null;
+        /// <summary>The view model of the update banner.</summary>
+        public static UpdateBannerViewModel Update { get; private set; } = null;
 
-        /// <summary>Свойство <c>Scheduler</c>: планировщик проверки обновлений.</summary>
-        public static global::SqlDebugger.App.Services.UpdateScheduler Scheduler { get; private set; } = null;
+        /// <summary>The scheduler of the background update checks.</summary>
+        public static UpdateScheduler Scheduler { get; private set; } = null;
 
         /// <inheritdoc />
-        protected override void OnStartup(global::System.Windows.StartupEventArgs e)
+        protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
             // Any exception on the UI thread is shown as a message and marked handled, so the
             // application keeps running instead of closing.
             DispatcherUnhandledException += (_, args) =>
             {
-                global::System.Windows.MessageBox.Show(args.Exception.Message, "RalteVia T-SQL Debugger", global::System.Windows.MessageBoxButton.OK, global::System.Windows.MessageBoxImage.Error);
+                MessageBox.Show(args.Exception.Message, "RalteVia T-SQL Debugger", MessageBoxButton.OK, MessageBoxImage.Error);
                 args.Handled = true;
             };
             // Faulted fire-and-forget tasks are marked observed so their exceptions are dropped
             // silently.
-            global::System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, args) => args.SetObserved();
+            TaskScheduler.UnobservedTaskException += (_, args) => args.SetObserved();
 
-            Settings = global::SqlDebugger.App.Services.SettingsStore.Load();
+            Settings = SettingsStore.Load();
             // The beta channel is captured once because the update service is built with the
             // start-up value; the settings dialog receives this copy so it can compare against
             // later edits.
@@ -42,11 +54,11 @@ namespace SqlDebugger.App
             // Setting SQLDEBUGGER_FAKE_UPDATE to exactly "1" swaps in the fake service; any other
             // value, or none, uses Velopack with the feed and channel read from settings just
             // above.
-            global::SqlDebugger.App.Services.IUpdateService updateService = global::System.Environment.GetEnvironmentVariable("SQLDEBUGGER_FAKE_UPDATE") == "1"
-                ? new global::SqlDebugger.App.Services.FakeUpdateService()
-                : new global::SqlDebugger.App.Services.VelopackUpdateService(Settings.UpdateFeedUrl, Settings.UseBetaChannel);
-            Update = new global::SqlDebugger.App.ViewModels.UpdateBannerViewModel(updateService, Settings);
-            Scheduler = new global::SqlDebugger.App.Services.UpdateScheduler(Settings, new global::System.Func<bool, global::System.Threading.Tasks.Task>(Update.CheckAsync));
+            IUpdateService updateService = Environment.GetEnvironmentVariable("SQLDEBUGGER_FAKE_UPDATE") == "1"
+                ? new FakeUpdateService()
+                : new VelopackUpdateService(Settings.UpdateFeedUrl, Settings.UseBetaChannel);
+            Update = new UpdateBannerViewModel(updateService, Settings);
+            Scheduler = new UpdateScheduler(Settings, Update.CheckAsync);
 
             var manager = new global::SqlDebugger.App.Licensing.LicenseManager(
                 new global::SqlDebugger.App.Licensing.LicenseStore(global::System.IO.Path.Combine(global::SqlDebugger.App.Services.SettingsStore.Folder, "license.json")),
@@ -62,12 +74,12 @@ namespace SqlDebugger.App
             License = new global::SqlDebugger.App.ViewModels.LicenseViewModel(manager, () => OpenSettings(MainWindow));
 
             // Start reports are sent only when the settings store is not overridden.
-            if (!global::SqlDebugger.App.Services.SettingsStore.IsOverridden)
+            if (!SettingsStore.IsOverridden)
             {
                 ReportStart(manager.State.LicenseKey);
             }
 
-            var window = new global::SqlDebugger.App.MainWindow();
+            var window = new MainWindow();
             MainWindow = window;
             window.Show();
             // The scheduler starts only after the window is shown.
@@ -75,45 +87,45 @@ namespace SqlDebugger.App
             _ = StartLicenseAsync();
         }
 
-        /// <summary>Открывает окно настроек.</summary>
-        public static void OpenSettings(global::System.Windows.Window owner)
+        /// <summary>Opens the settings dialog.</summary>
+        public static void OpenSettings(Window owner)
         {
-            global::SqlDebugger.App.Views.SettingsDialog.Show(owner, new global::SqlDebugger.App.ViewModels.SettingsViewModel(Settings, License, Update, _betaChannelAtStart));
+            SettingsDialog.Show(owner, new SettingsViewModel(Settings, License, Update, _betaChannelAtStart));
         }
 
         private static void ReportStart(string licenseKey)
         {
             // An empty InstallId means none has been assigned yet; a new one is generated and
             // saved at once so later starts report the same id.
-            if (Settings.InstallId == global::System.Guid.Empty)
+            if (Settings.InstallId == Guid.Empty)
             {
-                Settings.InstallId = global::System.Guid.NewGuid();
-                global::SqlDebugger.App.Services.SettingsStore.Save(Settings);
+                Settings.InstallId = Guid.NewGuid();
+                SettingsStore.Save(Settings);
             }
 
-            var report = global::SqlDebugger.App.Licensing.AppStartReport.ForThisComputer(global::SqlDebugger.App.Services.AppVersion.Current, Settings.InstallId, licenseKey, global::System.DateTime.UtcNow);
+            var report = AppStartReport.ForThisComputer(AppVersion.Current, Settings.InstallId, licenseKey, DateTime.UtcNow);
             // The URL is copied to a local before the task starts, so the report uses the value
             // current at this point.
             string serviceUrl = Settings.LicenseServiceUrl;
             // The report runs on a pool thread without being awaited, so a slow or failing service
             // never delays the window; its exceptions go to the unobserved-task handler.
-            _ = global::System.Threading.Tasks.Task.Run(async () =>
+            _ = Task.Run(async () =>
             {
-                using var reporter = new global::SqlDebugger.App.Licensing.AppStartReporter(serviceUrl, null, null);
-                await reporter.ReportAsync(report, default(global::System.Threading.CancellationToken)).ConfigureAwait(false);
+                using var reporter = new AppStartReporter(serviceUrl, null, null);
+                await reporter.ReportAsync(report, default(CancellationToken)).ConfigureAwait(false);
             });
         }
 
-        private static async global::System.Threading.Tasks.Task StartLicenseAsync()
+        private static async Task StartLicenseAsync()
         {
             // The licence refresh waits 1.5 seconds after start-up so it happens after the window
             // has appeared.
-            await global::System.Threading.Tasks.Task.Delay(1500);
+            await Task.Delay(1500);
             await License.RefreshAsync();
         }
 
         /// <inheritdoc />
-        protected override void OnExit(global::System.Windows.ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             // Scheduler may still be null if start-up failed before it was created.
             Scheduler?.Stop();
@@ -126,18 +138,18 @@ namespace SqlDebugger.App
     /// <summary>
     /// True gives Collapsed; false, null or any non-bool value gives Visible.
     /// </summary>
-    public sealed class InverseBoolToVisibilityConverter : global::System.Windows.Data.IValueConverter
+    public sealed class InverseBoolToVisibilityConverter : IValueConverter
     {
         /// <inheritdoc/>
-        public object Convert(object value, global::System.Type targetType, object parameter, global::System.Globalization.CultureInfo culture)
-            => value is bool flag && flag ? global::System.Windows.Visibility.Collapsed : global::System.Windows.Visibility.Visible;
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+            => value is bool flag && flag ? Visibility.Collapsed : Visibility.Visible;
 
         /// <inheritdoc/>
-        public object ConvertBack(object value, global::System.Type targetType, object parameter, global::System.Globalization.CultureInfo culture)
-            => throw new global::System.NotSupportedException();
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+            => throw new NotSupportedException();
     }
 
-    public sealed class NullableBoolToVisibilityConverter : global::System.Windows.Data.IValueConverter
+    public sealed class NullableBoolToVisibilityConverter : IValueConverter
     {
         /// <summary>
         /// Visible only when the value is a bool equal to Expected; null or any other type gives
@@ -146,12 +158,12 @@ namespace SqlDebugger.App
         public bool Expected { get; set; } = true;
 
         /// <inheritdoc/>
-        public object Convert(object value, global::System.Type targetType, object parameter, global::System.Globalization.CultureInfo culture)
-            => value is bool flag && flag == Expected ? global::System.Windows.Visibility.Visible : global::System.Windows.Visibility.Collapsed;
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+            => value is bool flag && flag == Expected ? Visibility.Visible : Visibility.Collapsed;
 
         /// <inheritdoc/>
-        public object ConvertBack(object value, global::System.Type targetType, object parameter, global::System.Globalization.CultureInfo culture)
-            => throw new global::System.NotSupportedException();
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+            => throw new NotSupportedException();
     }
 }
 namespace SqlDebugger.App
@@ -160,46 +172,46 @@ namespace SqlDebugger.App
     /// Null and the empty string both collapse; any other value, including whitespace text, is
     /// visible.
     /// </summary>
-    public sealed class NullToVisibilityConverter : global::System.Windows.Data.IValueConverter
+    public sealed class NullToVisibilityConverter : IValueConverter
     {
         /// <inheritdoc/>
-        public object Convert(object value, global::System.Type targetType, object parameter, global::System.Globalization.CultureInfo culture)
-            => value == null || value is string { Length: 0 } ? global::System.Windows.Visibility.Collapsed : global::System.Windows.Visibility.Visible;
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+            => value == null || value is string { Length: 0 } ? Visibility.Collapsed : Visibility.Visible;
 
         /// <inheritdoc/>
-        public object ConvertBack(object value, global::System.Type targetType, object parameter, global::System.Globalization.CultureInfo culture)
-            => throw new global::System.NotSupportedException();
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+            => throw new NotSupportedException();
     }
 
-    public sealed class SeverityToBrushConverter : global::System.Windows.Data.IValueConverter
+    public sealed class SeverityToBrushConverter : IValueConverter
     {
         /// <summary>
         /// Brushes are frozen so the shared static instances can be used from any thread and need
         /// no change tracking.
         /// </summary>
-        private static readonly global::System.Windows.Media.Brush Info = Freeze("#DCEBFA");
-        private static readonly global::System.Windows.Media.Brush Success = Freeze("#DFF3DC");
-        private static readonly global::System.Windows.Media.Brush Warning = Freeze("#FFF1B8");
-        private static readonly global::System.Windows.Media.Brush Error = Freeze("#FDE0E0");
-        private static global::System.Windows.Media.Brush Freeze(string hex)
+        private static readonly Brush Info = Freeze("#DCEBFA");
+        private static readonly Brush Success = Freeze("#DFF3DC");
+        private static readonly Brush Warning = Freeze("#FFF1B8");
+        private static readonly Brush Error = Freeze("#FDE0E0");
+        private static Brush Freeze(string hex)
         {
-            var brush = (global::System.Windows.Media.SolidColorBrush)new global::System.Windows.Media.BrushConverter().ConvertFromString(hex);
+            var brush = (SolidColorBrush)new BrushConverter().ConvertFromString(hex);
             brush.Freeze();
             return brush;
         }
 
         /// <inheritdoc/>
-        public object Convert(object value, global::System.Type targetType, object parameter, global::System.Globalization.CultureInfo culture)
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (value is global::Wpf.Ui.Controls.InfoBarSeverity severity)
+            if (value is InfoBarSeverity severity)
             {
                 switch (severity)
                 {
-                    case global::Wpf.Ui.Controls.InfoBarSeverity.Success:
+                    case InfoBarSeverity.Success:
                         return Success;
-                    case global::Wpf.Ui.Controls.InfoBarSeverity.Warning:
+                    case InfoBarSeverity.Warning:
                         return Warning;
-                    case global::Wpf.Ui.Controls.InfoBarSeverity.Error:
+                    case InfoBarSeverity.Error:
                         return Error;
                 }
             }
@@ -209,8 +221,8 @@ namespace SqlDebugger.App
         }
 
         /// <inheritdoc/>
-        public object ConvertBack(object value, global::System.Type targetType, object parameter, global::System.Globalization.CultureInfo culture)
-            => throw new global::System.NotSupportedException();
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+            => throw new NotSupportedException();
     }
 }
 namespace SqlDebugger.App
