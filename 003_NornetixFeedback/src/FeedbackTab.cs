@@ -1,6 +1,6 @@
 namespace Nornetix.Feedback;
 
-/// <summary>Hvilken fane der er aktiv.</summary>
+/// <summary>Which tab of the feedback page is shown.</summary>
 public enum FeedbackTab
 {
     /// <summary>

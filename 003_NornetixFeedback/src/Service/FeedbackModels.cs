@@ -5,7 +5,7 @@ using Nornetix.Feedback;
 
 namespace Nornetix.Feedback.Service;
 
-/// <summary>Typen af feedback.</summary>
+/// <summary>The kind of feedback.</summary>
 public enum FeedbackKind
 {
     /// <summary>
@@ -19,7 +19,7 @@ public enum FeedbackKind
     Other
 }
 
-/// <summary>En idé på idébanken.</summary>
+/// <summary>An idea on the ideas board.</summary>
 public sealed record Idea(
     string Id,
     string Title,
@@ -32,20 +32,20 @@ public sealed record Idea(
     string? Response = null,
     string? DoneInVersion = null);
 
-/// <summary>Ny idé.</summary>
+/// <summary>A new idea.</summary>
 public sealed record NewIdea(string Title, string Description);
 
-/// <summary>Resultat af en stemme – aktuelt antal og om du har stemt.</summary>
+/// <summary>The result of a vote: the current count and whether you have voted.</summary>
 public sealed record VoteResult(string IdeaId, int Votes, bool VotedByMe);
 
-/// <summary>Fritekst-feedback med valgfri e-mail.</summary>
+/// <summary>Free-text feedback with an optional e-mail address.</summary>
 public sealed record FeedbackMessage(FeedbackKind Kind, string Text, string? Email);
 
-/// <summary>Stjerne-bedømmelse af programmet.</summary>
+/// <summary>A star rating of the program.</summary>
 public sealed record Rating(int Stars, string? Text, bool Publish, string? DisplayName);
 
-/// <summary>Et anerkendelses-ord med stjerner.</summary>
+/// <summary>A review with its stars.</summary>
 public sealed record Review(int Stars, string Text, string DisplayName, string Version, DateTime CreatedUtc);
 
-/// <summary>Roser + samlet snit-stjernetal.</summary>
+/// <summary>The reviews and the average of all the stars.</summary>
 public sealed record RatingSummary(double Average, int Count, IReadOnlyList<Review> Reviews);
