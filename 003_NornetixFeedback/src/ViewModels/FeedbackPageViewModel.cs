@@ -10,7 +10,7 @@ namespace Nornetix.Feedback.ViewModels;
 public sealed partial class FeedbackPageViewModel : ObservableObject
 {
     private readonly List<IdeaViewModel> _all = [];
-    private bool _loaded;
+    private bool _ideasLoaded;
     private bool _ratingsLoaded;
 
     public static IReadOnlyList<Choice<IdeaSort>> Sorts { get; } =
@@ -115,7 +115,7 @@ public sealed partial class FeedbackPageViewModel : ObservableObject
     /// </summary>
     public Task LoadForTabAsync() => SelectedTab switch
     {
-        FeedbackTab.Ideas when !_loaded => LoadIdeasAsync(),
+        FeedbackTab.Ideas when !_ideasLoaded => LoadIdeasAsync(),
         FeedbackTab.Rate when !_ratingsLoaded => LoadRatingsAsync(),
         _ => Task.CompletedTask
     };
@@ -176,7 +176,7 @@ public sealed partial class FeedbackPageViewModel : ObservableObject
             // ideas already on screen.
             _all.Clear();
             _all.AddRange(ideas.Select(i => new IdeaViewModel(i, this)));
-            _loaded = true;
+            _ideasLoaded = true;
             ApplyFilter();
         }
         catch (FeedbackServiceException e)
