@@ -2,6 +2,8 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Controls;
+using System.Windows.Media;
+using Nornetix.Feedback.Service;
 
 namespace Nornetix.Feedback.Views;
 
@@ -36,19 +38,19 @@ public sealed class HasValueToVisibilityConverter : IValueConverter
 public sealed class IdeaStatusToBrushConverter : IValueConverter
 {
     // Frozen so brushes are safe to share across every list item
-    private static readonly System.Windows.Media.SolidColorBrush Grey = Freeze(107, 107, 107);
-    private static readonly System.Windows.Media.SolidColorBrush Blue = Freeze(0, 120, 212);
-    private static readonly System.Windows.Media.SolidColorBrush Purple = Freeze(135, 100, 184);
-    private static readonly System.Windows.Media.SolidColorBrush Green = Freeze(46, 139, 87);
-    private static System.Windows.Media.SolidColorBrush Freeze(byte r, byte g, byte b)
-    { var k = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b)); k.Freeze(); return k; }
+    private static readonly SolidColorBrush Grey = Freeze(107, 107, 107);
+    private static readonly SolidColorBrush Blue = Freeze(0, 120, 212);
+    private static readonly SolidColorBrush Purple = Freeze(135, 100, 184);
+    private static readonly SolidColorBrush Green = Freeze(46, 139, 87);
+    private static SolidColorBrush Freeze(byte r, byte g, byte b)
+    { var brush = new SolidColorBrush(Color.FromRgb(r, g, b)); brush.Freeze(); return brush; }
 
     /// <summary>
     /// Open, Declined and any non-status value share the grey brush.
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
-        value is Nornetix.Feedback.Service.IdeaStatus status
-            ? status switch { Nornetix.Feedback.Service.IdeaStatus.Planned => Blue, Nornetix.Feedback.Service.IdeaStatus.InProgress => Purple, Nornetix.Feedback.Service.IdeaStatus.Done => Green, _ => Grey }
+        value is IdeaStatus status
+            ? status switch { IdeaStatus.Planned => Blue, IdeaStatus.InProgress => Purple, IdeaStatus.Done => Green, _ => Grey }
             : Grey;
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
@@ -61,7 +63,7 @@ public sealed class IdeaStatusToVisibilityConverter : IValueConverter
     /// Hides the badge only for Open; null and any other value show it.
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
-        value is Nornetix.Feedback.Service.IdeaStatus status && status == Nornetix.Feedback.Service.IdeaStatus.Open ? Visibility.Collapsed : Visibility.Visible;
+        value is IdeaStatus status && status == IdeaStatus.Open ? Visibility.Collapsed : Visibility.Visible;
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
