@@ -54,7 +54,7 @@ public partial class MainWindow : FluentWindow
     ];
 
     // The lines of the breakpoints that belong to no module.
-    IEnumerable<int> SavedBreakpoints() =>
+    IEnumerable<int> BatchBreakpoints() =>
         _breakpoints.Where(b => b.Module.Length == 0).Select(b => b.Line);
 
     /// <summary>
